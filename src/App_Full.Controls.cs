@@ -39,11 +39,13 @@ public sealed partial class MainForm
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52));
 
-        // Scale is relative to 96 DPI and never drops below 1.0. A DeviceDpi of 0 also gives 1.0.
+        // Scale is relative to 96 DPI and never drops below 1.0.
         // Example: at 144 DPI the scale is 1.5 and rowMinimumHeight is 117.
-        float modernScale = table.DeviceDpi > 0 ? Math.Max(1.0f, table.DeviceDpi / 96.0f) : 1.0f;
+        // Mono's runtime lacks Control.DeviceDpi, so the screen DPI is read through a Graphics.
+        float modernScale; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) modernScale = Math.Max(1.0f, screen.DpiX / 96.0f);
         int rowMinimumHeight = (int)Math.Round(78 * modernScale);
 
+        var cardScope = new AdvancedCardScope { ace = this };
         for (int i = 0; i < groupDef.Items.Count; i++)
         {
             var item = groupDef.Items[i];
@@ -153,12 +155,12 @@ public sealed partial class MainForm
                 var cur = GetCurrentValue(item.Key);
                 // Trailing spaces and colons are trimmed from the label for the dialog title. The
                 // dialog is disposed when the handler exits.
-                using var dlg = new AdvancedValuePromptForm(item.LabelText.TrimEnd(' ', ':'), cur);
+                using var dlg = new CustomValueDialog(item.LabelText.TrimEnd(' ', ':'), item.Description, item.RegistryOrSource, cur, item.AllowedValues);
                 // Only OK stages a value. Cancel leaves the combo and pendingChanges unchanged.
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                 {
-                    combo.Text = dlg.FormattedResult;
-                    StageSingleAdvancedSetting(item.Key, dlg.FormattedResult);
+                    SetCustomValueForCombo(combo, dlg.CustomValue);
+                    StageSingleAdvancedSetting(item.Key, dlg.CustomValue);
                 }
             };
 
@@ -202,9 +204,8 @@ public sealed partial class MainForm
                     StageSingleAdvancedSetting(item.Key, combo.Text.Trim());
                 }
             };
-            // Leaving the combo stages its text again. Repeating this is harmless because
-            // pendingChanges is keyed by setting key.
-            combo.Leave += (_, _) => StageSingleAdvancedSetting(item.Key, combo.Text.Trim());
+            // Leaving the combo commits text that differs from the selected item.
+            combo.Leave += new bl { acf = cardScope, combo = combo, item = item }.OnComboTextCommitted;
 
             comboTable.Controls.Add(combo, 0, 0);
             comboTable.Controls.Add(customBtn, 1, 0);
@@ -371,7 +372,8 @@ public sealed partial class MainForm
     /// </summary>
     private void AddModernSettingRow(TableLayoutPanel table, int rowIdx, SettingDefinition def, Dictionary<string, ComboBox> dict, Action<SettingDefinition>? onHover = null)
     {
-        float modernScale = table.DeviceDpi > 0 ? Math.Max(1.0f, table.DeviceDpi / 96.0f) : 1.0f;
+        // Mono's runtime lacks Control.DeviceDpi, so the screen DPI is read through a Graphics.
+        float modernScale; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) modernScale = Math.Max(1.0f, screen.DpiX / 96.0f);
         int rowMinimumHeight = (int)Math.Round(78 * modernScale);
         table.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
@@ -469,51 +471,30 @@ public sealed partial class MainForm
         customBtn.Anchor = AnchorStyles.Left | AnchorStyles.Right;
         customBtn.Margin = new Padding(5, 1, 2, 1);
 
-        customBtn.Click += (_, _) =>
-        {
-            var cur = GetCurrentValue(def.Key);
-            using var dlg = new AdvancedValuePromptForm(def.DisplayName, cur);
-            if (dlg.ShowDialog(this) == DialogResult.OK)
-            {
-                combo.Text = dlg.FormattedResult;
-                StageSingleAdvancedSetting(def.Key, dlg.FormattedResult);
-            }
-        };
+        // The binding stages the combo, opens the custom-value dialog from the Custom... button or
+        // the "Enter Custom Value" entry, and highlights the row while the pointer is over it.
+        var binding = new SettingRowBinding { labelStack = labelStack, scale = modernScale, lblTitle = lblTitle, lblSubtitle = lblSubtitle, owner = this, def = def, combo = combo, rowPanel = rowPanel, comboPanel = comboPanel, onHover = onHover };
+        binding.setHover = binding.SetHover;
+        binding.clearHover = binding.ClearHover;
+        labelStack.SizeChanged += binding.OnLabelStackResize;
+        customBtn.Click += binding.OnCustomButtonClick;
+        combo.SelectedIndexChanged += binding.OnComboSelectionChanged;
+        combo.KeyDown += binding.OnComboKeyDown;
+        combo.Leave += binding.OnComboTextCommitted;
 
-        combo.SelectedIndexChanged += (_, _) =>
-        {
-            if (isUpdatingUi) return;
-            StageSingleAdvancedSetting(def.Key, combo.Text.Trim());
-        };
+        rowPanel.MouseEnter += binding.OnHoverEnter;
+        rowPanel.MouseLeave += binding.OnHoverLeave;
+        labelStack.MouseEnter += binding.OnHoverEnter;
+        lblTitle.MouseEnter += binding.OnHoverEnter;
+        lblSubtitle.MouseEnter += binding.OnHoverEnter;
 
-        combo.KeyDown += (_, e) =>
-        {
-            if (e.KeyCode == Keys.Enter)
-            {
-                e.SuppressKeyPress = true;
-                StageSingleAdvancedSetting(def.Key, combo.Text.Trim());
-            }
-        };
-        combo.Leave += (_, _) => StageSingleAdvancedSetting(def.Key, combo.Text.Trim());
-
-        // Hover does nothing without a callback. Leaving a control still resets the advanced help
-        // label.
-        Action setHover = () => { if (onHover != null) onHover(def); };
-        Action clearHover = () => { if (advHelpLabel != null) advHelpLabel.Text = "Hover over any advanced setting row to preview its registry path, impact, baseline/optimal values, and safety notes."; };
-
-        rowPanel.MouseEnter += (_, _) => setHover();
-        rowPanel.MouseLeave += (_, _) => clearHover();
-        labelStack.MouseEnter += (_, _) => setHover();
-        lblTitle.MouseEnter += (_, _) => setHover();
-        lblSubtitle.MouseEnter += (_, _) => setHover();
-
-        comboPanel.MouseEnter += (_, _) => setHover();
-        comboPanel.MouseLeave += (_, _) => clearHover();
-        combo.MouseEnter += (_, _) => setHover();
-        combo.MouseLeave += (_, _) => clearHover();
-        combo.Enter += (_, _) => setHover();
-        customBtn.MouseEnter += (_, _) => setHover();
-        customBtn.MouseLeave += (_, _) => clearHover();
+        comboPanel.MouseEnter += binding.OnHoverEnter;
+        comboPanel.MouseLeave += binding.OnHoverLeave;
+        combo.MouseEnter += binding.OnHoverEnter;
+        combo.MouseLeave += binding.OnHoverLeave;
+        combo.Enter += binding.OnHoverEnter;
+        customBtn.MouseEnter += binding.OnHoverEnter;
+        customBtn.MouseLeave += binding.OnHoverLeave;
 
         comboTable.Controls.Add(combo, 0, 0);
         comboTable.Controls.Add(customBtn, 1, 0);
@@ -557,39 +538,20 @@ public sealed partial class MainForm
         customBtn.Location = new Point(152, 20);
         customBtn.Width = 66;
 
-        customBtn.Click += (_, _) =>
-        {
-            var cur = GetCurrentValue(def.Key);
-            using var dlg = new AdvancedValuePromptForm(def.DisplayName, cur);
-            if (dlg.ShowDialog(this) == DialogResult.OK)
-            {
-                combo.Text = dlg.FormattedResult;
-                StageSingleSetting(def.Key, dlg.FormattedResult);
-            }
-        };
-
-        combo.SelectedIndexChanged += (_, _) =>
-        {
-            if (isUpdatingUi) return;
-            StageSingleSetting(def.Key, combo.Text.Trim());
-        };
-
-        combo.KeyDown += (_, e) =>
-        {
-            if (e.KeyCode == Keys.Enter)
-            {
-                e.SuppressKeyPress = true;
-                StageSingleSetting(def.Key, combo.Text.Trim());
-            }
-        };
-        combo.Leave += (_, _) => StageSingleSetting(def.Key, combo.Text.Trim());
+        // The binding stages the combo and opens the custom-value dialog from the Custom... button or
+        // the "Enter Custom Value" entry.
+        var binding = new CompactSettingRowBinding { owner = this, def = def, combo = combo, onHover = onHover ?? (_ => { }) };
+        customBtn.Click += binding.OnCustomButtonClick;
+        combo.SelectedIndexChanged += binding.OnComboSelectionChanged;
+        combo.KeyDown += binding.OnComboKeyDown;
+        combo.Leave += binding.OnComboTextCommitted;
 
         // Only the combo, the label and the button show help on hover. Nothing clears it on leave.
         if (onHover != null)
         {
-            combo.MouseEnter += (_, _) => onHover(def);
-            lbl.MouseEnter += (_, _) => onHover(def);
-            customBtn.MouseEnter += (_, _) => onHover(def);
+            combo.MouseEnter += binding.OnHover;
+            lbl.MouseEnter += binding.OnHover;
+            customBtn.MouseEnter += binding.OnHover;
         }
 
         var desc = new Label

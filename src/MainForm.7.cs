@@ -8,8 +8,18 @@ namespace FennoRio.TcpTweaker;
 
 public sealed partial class MainForm : Form
 {
+    /// <summary>What the rows of one advanced group card share: the form they stage into.</summary>
+    private sealed class AdvancedCardScope
+    {
+        public MainForm ace = null!;
+    }
+
     private sealed partial class bl
     {
+        public AdvancedCardScope acf = null!;
+        public ComboBox combo = null!;
+        public AdvancedGroupItem item = null!;
+
         /// <summary>
         /// Commits free text typed into an advanced-setting combo, as the row bindings below do,
         /// but stages it through StageSingleAdvancedSetting.

@@ -274,8 +274,8 @@ internal static class UiSmokeTests
                 target.AutoScrollPosition = Point.Empty;
             }
         }
-        form.Close();
         Console.WriteLine($"Rendered {tabs.TabPages.Count} tabs at two window sizes. No write actions invoked.");
+        form.Close();
         // Any failure throws before this point, so 0 means every check passed.
         return 0;
     }

@@ -370,14 +370,18 @@ public sealed partial class MainForm
             Dictionary<string, string> loadedTcp = NetworkService.ReadCurrentTcpGlobalSettings();
             Dictionary<string, string> loadedAdapterSettings = loadedSelected is null ? new Dictionary<string, string>() : NetworkService.ReadAdapterSettings(loadedSelected.Id);
             string? driverPath = loadedSelected is null ? null : NetworkService.FindDriverSubKey(loadedSelected.Id);
-            Dictionary<string, DriverPropertyState> driver = Optional(() => driverPath is null ? new Dictionary<string, DriverPropertyState>() : NetworkService.ReadDriverProperties(driverPath), new Dictionary<string, DriverPropertyState>(), "Driver inspection");
+            // Optional reads through the scope, which records a failed read as a notice and keeps
+            // the fallback.
+            var scope = new AdapterInspectionScope { notices = notices, path = driverPath ?? "", selected = loadedSelected! };
+            T Optional<T>(Func<T> read, T fallback, string feature) => scope.ReadSafely(read, fallback, feature);
+            Dictionary<string, DriverPropertyState> driver = Optional(() => driverPath is null ? new Dictionary<string, DriverPropertyState>() : scope.ReadDriverProperties(), new Dictionary<string, DriverPropertyState>(), "Driver inspection");
             // The WLAN state is only read when the id matches a live NetworkInterface. Otherwise
             // it stays null, which disables the WLAN checkbox in UpdateWifiState.
             bool? wifi = loadedSelected is null || !NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Id == loadedSelected.Id)
                 ? null
-                : Optional(() => NetworkService.TryReadWifiAutoConfig(loadedSelected.Id, out bool v) ? v : null, (bool?)null, "WLAN state");
-            bool? ipv6Binding = loadedSelected is null ? null : Optional(() => NetworkService.TryReadComponentBindingState(loadedSelected.Id, "ms_tcpip6", out bool v) ? v : null, (bool?)null, "IPv6 binding read");
-            bool? ipv4Binding = loadedSelected is null ? null : Optional(() => NetworkService.TryReadComponentBindingState(loadedSelected.Id, "ms_tcpip", out bool v) ? v : null, (bool?)null, "IPv4 binding read");
+                : Optional(() => scope.ReadWifi(), (bool?)null, "WLAN state");
+            bool? ipv6Binding = loadedSelected is null ? null : Optional(() => scope.ReadIpv6(), (bool?)null, "IPv6 binding read");
+            bool? ipv4Binding = loadedSelected is null ? null : Optional(() => scope.ReadIpv4(), (bool?)null, "IPv4 binding read");
             bool ipv4Precedence = Optional(NetworkService.ReadIpv4Precedence, false, "IPv4 precedence read");
             string? hosts = Optional(NetworkService.ReadHostsFile, null, "Hosts read");
             List<string> qos = Optional(NetworkService.GetActiveQosPolicies, new List<string>(), "QoS unavailable");
@@ -411,7 +415,7 @@ public sealed partial class MainForm
                 UpdateIpv6AndIpv4State();
                 // A null hosts read leaves the editor untouched. Otherwise the editor is only
                 // replaced when hostsEdits allows a reload of its current text.
-                if (state.Hosts != null && hostsEdits.CanReload(hostsEditorBox.Text, dirty: false))
+                if (state.Hosts != null && hostsEdits.CanReload(hostsEditorBox.Text, discard: false))
                 {
                     AcceptHosts(state.Hosts);
                 }

@@ -84,8 +84,8 @@ public sealed partial class MainForm : Form
         ToolStripMenuItem presetsMenu = new("⚡ Presets");
         presetsMenu.DropDownItems.Add("🚀 Apply Optimal Performance Preset", null, (_, _) => ApplyPreset("optimal"));
         presetsMenu.DropDownItems.Add("🎮 Apply Ultra-Low Gaming & Latency Preset", null, (_, _) => ApplyPreset("gaming"));
-        presetsMenu.DropDownItems.Add("🎬 Apply High-Throughput Streaming Preset", null, (_, _) => ApplyPreset("streaming"));
-        presetsMenu.DropDownItems.Add("💼 Apply Corporate / Office Safe Preset", null, (_, _) => ApplyPreset("office"));
+        presetsMenu.DropDownItems.Add("🎬 Apply High-Throughput Streaming Preset", null, (_, _) => ApplyPreset("broadband"));
+        presetsMenu.DropDownItems.Add("💼 Apply Corporate / Office Safe Preset", null, (_, _) => ApplyPreset("balanced"));
         presetsMenu.DropDownItems.Add(new ToolStripSeparator());
         presetsMenu.DropDownItems.Add("↺ Restore Clean Windows Baseline", null, (_, _) => ApplyPreset("defaults"));
         presetsMenu.DropDownItems.Add(new ToolStripSeparator());

@@ -281,7 +281,7 @@ public static class NetworkService
         return result;
     }
 
-    public static (bool ok, string message) ApplyGlobalNetsh(string parameter, string value)
+    public static (bool Success, string Message) ApplyGlobalNetsh(string parameter, string value)
     {
         // Unlike the Attempt-wrapped methods, failures here propagate as exceptions. Returning
         // means the call completed.
@@ -289,7 +289,7 @@ public static class NetworkService
         return (true, $"Verified {parameter} = {value}.");
     }
 
-    public static (bool ok, string message) ApplyCongestionProvider(string provider)
+    public static (bool Success, string Message) ApplyCongestionProvider(string provider)
     {
         RecoveryService.SetTcp("congestionprovider", provider);
         return (true, $"Verified congestion provider = {provider}.");
@@ -333,25 +333,25 @@ public static class NetworkService
         catch { return "Unavailable"; }
     }
 
-    public static (bool ok, string message) WriteRegistryDword(string subKey, string valueName, int value)
+    public static (bool Success, string Message) WriteRegistryDword(string subKey, string valueName, int value)
     {
         RecoveryService.WriteRegistry(subKey, valueName, value, RegistryValueKind.DWord);
         return (true, $"Verified {valueName} = {value}.");
     }
 
-    public static (bool ok, string message) WriteRegistryString(string subKey, string valueName, string value)
+    public static (bool Success, string Message) WriteRegistryString(string subKey, string valueName, string value)
     {
         RecoveryService.WriteRegistry(subKey, valueName, value, RegistryValueKind.String);
         return (true, $"Verified {valueName} = {value}.");
     }
 
-    public static (bool ok, string message) DeleteRegistryValue(string subKey, string valueName)
+    public static (bool Success, string Message) DeleteRegistryValue(string subKey, string valueName)
     {
         RecoveryService.WriteRegistry(subKey, valueName, null, RegistryValueKind.DWord);
         return (true, $"Verified removal of {valueName}.");
     }
 
-    public static (bool ok, string message) SetAdapterMtu(string adapterName, string adapterId, int mtu)
+    public static (bool Success, string Message) SetAdapterMtu(string adapterName, string adapterId, int mtu)
     {
         VerifiedOperations.Mtu(adapterId, mtu);
         return (true, $"Verified persistent and active IPv4 MTU {mtu} for {adapterName}. IPv6 is configured separately.");
@@ -534,7 +534,7 @@ public static class NetworkService
     {
         var restore = CreateRestorePoint();
         // The reset never runs without a verified new restore point.
-        if (!restore.ok) throw new InvalidOperationException("Reset aborted: " + restore.message);
+        if (!restore.Success) throw new InvalidOperationException("Reset aborted: " + restore.Message);
         string winsock = RunCommand("netsh", "winsock reset");
         // The ip reset writes its log to a fixed file in the user's temp folder. Winsock is reset
         // first.
@@ -542,7 +542,7 @@ public static class NetworkService
         return "Reset commands completed. Restart required. Full recovery uses Windows System Restore, not a settings snapshot.\r\n" + winsock + "\r\n" + ip;
     }
 
-    public static (bool ok, string message) CreateRestorePoint()
+    public static (bool Success, string Message) CreateRestorePoint()
     {
         return Attempt(() =>
         {
@@ -553,7 +553,7 @@ public static class NetworkService
         }, "A new Windows restore point was created and verified.");
     }
 
-    public static (bool ok, string message) SetAdapterDns(string adapterName, string primaryDns, string secondaryDns)
+    public static (bool Success, string Message) SetAdapterDns(string adapterName, string primaryDns, string secondaryDns)
     {
         return Attempt(() => VerifiedOperations.Dns(RecoveryService.IdForName(adapterName), primaryDns, secondaryDns), "DNS configuration verified.");
     }
@@ -566,7 +566,7 @@ public static class NetworkService
         return File.ReadAllText(HostsFilePath);
     }
 
-    public static (bool ok, string message) SaveHostsFile(string content)
+    public static (bool Success, string Message) SaveHostsFile(string content)
     {
         // Encoding.GetBytes writes no byte-order mark.
         return Attempt(() => VerifiedOperations.Hosts(System.Text.Encoding.UTF8.GetBytes(content)), "Hosts content saved and verified.");
@@ -581,10 +581,10 @@ public static class NetworkService
         return output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Where(n => n.StartsWith("FennoRio-", StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
-    public static (bool ok, string message) ApplyGameQosPolicy(QosGameProfile profile)
+    public static (bool Success, string Message) ApplyGameQosPolicy(QosGameProfile profile)
         => Attempt(() => VerifiedOperations.Qos(profile, true), "Application-owned QoS policy verified.");
 
-    public static (bool ok, string message) RemoveGameQosPolicy(string policyName)
+    public static (bool Success, string Message) RemoveGameQosPolicy(string policyName)
     {
         return Attempt(() =>
         {
@@ -653,7 +653,7 @@ public static class NetworkService
     }
 
     /// <summary>Writes a driver property. Validates enum sub-keys first when they exist.</summary>
-    public static (bool ok, string message) WriteDriverProperty(string driverSubKey, string keyword, string value)
+    public static (bool Success, string Message) WriteDriverProperty(string driverSubKey, string keyword, string value)
     {
         using var driver = Registry.LocalMachine.OpenSubKey(driverSubKey);
         // Only values the driver already has can be written, so this never creates a new driver
@@ -691,7 +691,7 @@ public static class NetworkService
     /// Disables supported Ethernet power-saving features via driver registry writes.
     /// Applies whatever keys the driver exposes.
     /// </summary>
-    public static (bool ok, string message) DisableAdapterPowerSaving(string driverSubKey)
+    public static (bool Success, string Message) DisableAdapterPowerSaving(string driverSubKey)
     {
         return Attempt(() =>
         {
@@ -706,17 +706,17 @@ public static class NetworkService
 
     public static WifiScanResult ScanWifiNetworks() => WifiInspection.Read(CommandRunner.InspectionCancellation.Value);
 
-    public static (bool ok, string message) SetWifiBackgroundScan(string interfaceName, bool enabled)
+    public static (bool Success, string Message) SetWifiBackgroundScan(string interfaceName, bool enabled)
     {
         return Attempt(() => VerifiedOperations.Wifi(RecoveryService.IdForName(interfaceName), enabled), enabled ? "WLAN automatic connection enabled and verified." : "WLAN automatic connection disabled and verified. Windows will not automatically connect this adapter.");
     }
 
-    public static (bool ok, string message) SetIpv6State(string adapterName, bool enabled)
+    public static (bool Success, string Message) SetIpv6State(string adapterName, bool enabled)
     {
         return Attempt(() => VerifiedOperations.Ipv6(RecoveryService.IdForName(adapterName), enabled), "IPv6 binding verified.");
     }
 
-    public static (bool ok, string message) SetIpv4State(string adapterName, bool enabled)
+    public static (bool Success, string Message) SetIpv4State(string adapterName, bool enabled)
     {
         return Attempt(() => VerifiedOperations.Ipv4(RecoveryService.IdForName(adapterName), enabled), "IPv4 binding verified.");
     }
@@ -734,7 +734,7 @@ public static class NetworkService
         catch { return false; }
     }
 
-    public static (bool ok, string message) SetIpv4PrecedenceOverIpv6(bool preferIpv4)
+    public static (bool Success, string Message) SetIpv4PrecedenceOverIpv6(bool preferIpv4)
     {
         return Attempt(() =>
         {
@@ -747,7 +747,7 @@ public static class NetworkService
         }, preferIpv4 ? "IPv4 preference bit (0x20) saved and verified; restart Windows to apply." : "IPv6 default precedence (0x20 cleared) saved and verified; restart Windows to apply.");
     }
 
-    public static (bool ok, string message) SetIpv4PrecedenceOverIpv6() => SetIpv4PrecedenceOverIpv6(true);
+    public static (bool Success, string Message) SetIpv4PrecedenceOverIpv6() => SetIpv4PrecedenceOverIpv6(true);
 
     public static string RunCommand(string fileName, string args)
     {
@@ -800,7 +800,7 @@ public static class NetworkService
     // Helper
     // =========================================================================
 
-    public static (bool ok, string message) Attempt(Action action, string success)
+    public static (bool Success, string Message) Attempt(Action action, string success)
     {
         try
         {

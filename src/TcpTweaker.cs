@@ -158,7 +158,7 @@ public static class AppIconHelper
     private static readonly object _syncLock = new();
 
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, nint wParam, IntPtr lParam);
     [System.Runtime.InteropServices.DllImport("shell32.dll", SetLastError = true)]
     private static extern void SetCurrentProcessExplicitAppUserModelID([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string AppID);
 
@@ -166,7 +166,7 @@ public static class AppIconHelper
     private const int ICON_SMALL = 0;
     private const int ICON_BIG = 1;
 
-    public const string AppUserModelId = "FennoRio.WindowsConnectionPerformanceSuite.2.9";
+    public const string AppUserModelId = "FennoRio.TCPPerformanceSuite";
 
     public static void InitializeAppUserModelId()
     {
