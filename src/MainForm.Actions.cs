@@ -669,7 +669,11 @@ public sealed partial class MainForm
         else MessageBox.Show(this, "The elevated copy could not be started. The suite stays in read-only mode.", "Administrator Elevation", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
-    /// <summary>Moves a page's content into a SmoothScrollPanel, which the wheel filter scrolls.</summary>
+    /// <summary>
+    /// Moves a page's content into a SmoothScrollPanel, which the wheel filter scrolls. Content
+    /// that fills the page keeps at least its preferred height, so a taller page scrolls instead
+    /// of being cut off.
+    /// </summary>
     private static void SetupTabPageScrolling(TabPage page)
     {
         var scroller = new SmoothScrollPanel { BackColor = page.BackColor };
@@ -678,5 +682,11 @@ public sealed partial class MainForm
         scroller.Controls.AddRange(content);
         page.AutoScroll = false;
         page.Controls.Add(scroller);
+        scroller.Layout += (_, _) =>
+        {
+            int height = content.Where(c => c.Dock == DockStyle.Fill).SelectMany(c => c.Controls.Cast<Control>().Select(child =>
+                child.Top + Math.Max(child.Height, child.AutoSize ? child.GetPreferredSize(new Size(child.Width, 0)).Height : 0) + child.Margin.Bottom + c.Padding.Bottom)).DefaultIfEmpty(0).Max();
+            if (scroller.AutoScrollMinSize.Height != height) scroller.AutoScrollMinSize = new Size(0, height);
+        };
     }
 }
