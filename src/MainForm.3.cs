@@ -455,7 +455,7 @@ public sealed partial class MainForm : Form
         };
 
         actionPanel.Controls.Add(runAnalysisBtn);
-        cardFlow.Controls.Add(actionPanel, 0, 2);
+        cardFlow.Controls.Add(actionPanel, 0, 1);
 
         card.Controls.Add(cardFlow);
         layout.Controls.Add(card, 0, 1);

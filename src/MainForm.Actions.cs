@@ -305,7 +305,8 @@ public sealed partial class MainForm
         mtuProgressBar.Style = ProgressBarStyle.Marquee;
         try
         {
-            var progress = new Progress<string>(message => { mtuResultLabel.Text = message; statusLabel.Text = message; });
+            mtuResultLabel.Text = "Probing the path MTU...";
+            var progress = new Progress<string>(message => statusLabel.Text = message);
             int mtu = await NetworkService.DetectOptimalMtuAsync("1.1.1.1", progress, selectedAdapter);
             mtuResultLabel.Text = $"Optimal MTU: {mtu} bytes";
             mtuBox.Text = mtu.ToString();
@@ -355,8 +356,8 @@ public sealed partial class MainForm
         {
             var r = await DualStackRaceTester.RunDuelAsync();
             dualStackGrid.Rows.Clear();
-            dualStackGrid.Rows.Add("IPv4", r.Ipv4AvgMs > 0 ? $"{r.Ipv4AvgMs} ms" : "No reply", $"{r.Ipv4LossPercent}%");
-            dualStackGrid.Rows.Add("IPv6", r.Ipv6AvgMs > 0 ? $"{r.Ipv6AvgMs} ms" : "No reply", $"{r.Ipv6LossPercent}%");
+            dualStackGrid.Rows.Add("IPv4", r.Ipv4LossPercent < 100 ? $"{r.Ipv4AvgMs} ms" : "No reply", $"{r.Ipv4LossPercent}%");
+            dualStackGrid.Rows.Add("IPv6", r.Ipv6LossPercent < 100 && r.Ipv6AvgMs > 0 ? $"{r.Ipv6AvgMs} ms" : "No reply", $"{r.Ipv6LossPercent}%");
             dualStackResultLabel.Text = $"{r.FasterStack} — {r.Recommendation}";
         }
         finally
@@ -647,20 +648,19 @@ public sealed partial class MainForm
         MessageBox.Show(this, msg, "Direct LAN Bridge", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
     }
 
-    private void OpenUrl(string url)
+    /// <summary>Windows Explorer opens a web address in the default browser and a folder in a window.</summary>
+    private void OpenWithExplorer(string target)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Exception ex) { ShowError("Could not open " + url, ex); }
+        try { Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), "\"" + target + "\""); }
+        catch (Exception ex) { ShowError("Could not open " + target, ex); }
     }
+
+    private void OpenUrl(string url) => OpenWithExplorer(url);
 
     private void OpenDirectory(string path)
     {
-        try
-        {
-            Directory.CreateDirectory(path);
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-        }
-        catch (Exception ex) { ShowError("Could not open " + path, ex); }
+        Directory.CreateDirectory(path);
+        OpenWithExplorer(path);
     }
 
     private void RestartAsAdmin()

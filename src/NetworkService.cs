@@ -416,7 +416,10 @@ public static class NetworkService
                         // DontFragment is set so oversized packets come back as PacketTooBig
                         // instead of being fragmented and reported as Success. TTL 64 matches a
                         // normal outbound packet.
-                        var payloadTask = ping.SendPingAsync(host, 1200, new byte[payload], new PingOptions(64, true));
+                        // Mono's Ping can still count a finished send as in progress, so each probe
+                        // uses its own Ping.
+                        using var probePing = new Ping();
+                        var payloadTask = probePing.SendPingAsync(host, 1200, new byte[payload], new PingOptions(64, true));
                         // The outer 1300 ms limit is slightly longer than the 1200 ms ping
                         // timeout. A hung send is reported as TimedOut, which makes ProbeMtuAsync
                         // throw; the catch below then moves to the next host.

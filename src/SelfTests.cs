@@ -159,6 +159,8 @@ public static class SelfTests
         // Clears every static hook so later code in this process uses the real registry and
         // network.
         RecoveryService.RegistryReader = null; RecoveryService.RegistryWriter = null; BackupService.TestDirectory = null; NetworkService.PingTester = null; SpeedTester.CustomRunner = null;
+        // The job checks drive the program against the Windows host stand-in, after the hooks are cleared.
+        JobTests.Run(Bat, Assert);
         Console.WriteLine($"{passed} passed, {failed} failed. No live registry or network writes were performed.");
         return failed == 0 ? 0 : 1;
         // Catches every exception, so one failing check never stops the remaining checks.

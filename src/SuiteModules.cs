@@ -26,8 +26,6 @@ namespace FennoRio.TcpTweaker
             string[] ipv4Hosts = { "1.1.1.1", "8.8.8.8", "9.9.9.9" };
             string[] ipv6Hosts = { "2606:4700:4700::1111", "2001:4860:4860::8888", "2620:fe::fe" };
 
-            // One Ping is reused, which relies on each send being awaited before the next starts.
-            using var ping = new Ping();
             var v4Times = new List<long>();
             int v4Loss = 0;
 
@@ -36,6 +34,9 @@ namespace FennoRio.TcpTweaker
                 // Cancellation is only checked between hosts; a send already in flight runs until
                 // its 1200 ms timeout.
                 cancellationToken.ThrowIfCancellationRequested();
+                // Mono's Ping can still count a finished send as in progress, so each probe uses
+                // its own Ping.
+                using var ping = new Ping();
                 try
                 {
                     var reply = await ping.SendPingAsync(host, 1200);
@@ -54,6 +55,7 @@ namespace FennoRio.TcpTweaker
                 foreach (var host in ipv6Hosts)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    using var ping = new Ping();
                     try
                     {
                         var reply = await ping.SendPingAsync(host, 1200);
@@ -124,9 +126,11 @@ namespace FennoRio.TcpTweaker
                 ("AdGuard DNS", "94.140.14.14")
             };
 
-            using var ping = new Ping();
             foreach (var (name, ip) in resolvers)
             {
+                // Mono's Ping can still count a finished send as in progress, so each probe uses
+                // its own Ping.
+                using var ping = new Ping();
                 try
                 {
                     // Latency is the ICMP round trip to the resolver's address; no DNS query is

@@ -47,7 +47,7 @@ seed_state() {
     fi
     # The System-folder stand-in, which is the program's working folder: Mono resolves
     # Environment.SpecialFolder.System to "", and backslash paths are plain file names here.
-    for tool in netsh ipconfig route cmd; do ln -sfn "$STUBS/system/$tool.exe" "$STATE/system/$tool.exe"; done
+    for tool in netsh ipconfig route cmd explorer; do ln -sfn "$STUBS/system/$tool.exe" "$STATE/system/$tool.exe"; done
     mkdir -p "$STATE/system/WindowsPowerShell/v1.0" "$ROOT/test-artifacts"
     ln -sfn "$STUBS/system/powershell.exe" "$STATE/system/WindowsPowerShell/v1.0/powershell.exe"
     ln -sfn "$STUBS/system/powershell.exe" "$STATE/system/WindowsPowerShell\\v1.0\\powershell.exe"
@@ -71,6 +71,12 @@ inside() {
     ip link set "$IFNAME" mtu 1500 up
     ip address add 192.168.77.10/24 dev "$IFNAME"
     ip route add default via 192.168.77.1 dev "$IFNAME"
+    # No name server is reachable here, so lookups fail at once; the pinged addresses resolve
+    # (Mono looks an address up before pinging it) through the hosts file.
+    { cat /etc/hosts; for a in $PINGED_V4 $PINGED_V6; do echo "$a pinged-${a//[.:]/-}.invalid"; done; } > "$STATE/hosts.netns"
+    echo "nameserver 127.0.0.1" > "$STATE/resolv.netns"
+    mount --bind "$STATE/hosts.netns" /etc/hosts
+    mount --bind "$STATE/resolv.netns" /etc/resolv.conf
     # Mono reads an adapter's state, speed and MTU from /sys/class/net/<name>; the adapter's
     # Windows identity gets an entry that leads to eth0.
     mount -t sysfs sysfs /sys

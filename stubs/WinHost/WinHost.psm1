@@ -52,8 +52,11 @@ function Restart-NetAdapter {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)][string]$Name)
     $null = Get-NetAdapter -Name $Name
+    # The kernel drops an interface's routes when it goes down; Windows keeps them, so they are put back.
+    $routes = @(& ip -o route show dev $script:IfName | Where-Object { $_ -notmatch 'proto kernel' })
     Invoke-Ip @('link', 'set', 'dev', $script:IfName, 'down')
     Invoke-Ip @('link', 'set', 'dev', $script:IfName, 'up')
+    foreach ($route in $routes) { Invoke-Ip (@('route', 'replace') + ($route.Trim() -split '\s+') + @('dev', $script:IfName)) }
 }
 
 function Get-NetAdapterBinding {
@@ -117,7 +120,8 @@ function Set-DnsClientServerAddress {
             if (-not [System.Net.IPAddress]::TryParse($address, [ref]$parsed)) { throw "The address $address is not valid." }
         }
         $state = Get-WinHostState
-        $state.dns = if ($ResetServerAddresses) { @() } else { @($ServerAddresses) }
+        $state.dns = @()
+        if (-not $ResetServerAddresses) { $state.dns = @($ServerAddresses) }
         Save-WinHostState $state
         Set-MonoRegistryString "system/currentcontrolset/services/tcpip/parameters/interfaces/$($env:WINHOST_GUID.ToLowerInvariant())" 'NameServer' ($state.dns -join ',')
     }
@@ -145,7 +149,7 @@ function New-NetIPAddress {
     param([int]$InterfaceIndex = (Get-IfIndex), [Parameter(Mandatory)][string]$IPAddress, [byte]$PrefixLength = 24, [bool]$SkipAsSource, [string]$PolicyStore, [string]$DefaultGateway)
     Assert-Interface $InterfaceIndex
     $state = Get-WinHostState
-    if ($state.addresses | Where-Object { $_.IPAddress -eq $IPAddress }) { throw "Instance $IPAddress already exists." }
+    if ($state.addresses | Where-Object { $_.IPAddress -eq $IPAddress }) { Write-Error "Instance $IPAddress already exists."; return }
     Invoke-Ip @('address', 'add', "$IPAddress/$PrefixLength", 'dev', $script:IfName)
     $state.addresses = @($state.addresses) + @(@{ IPAddress = $IPAddress; PrefixLength = $PrefixLength })
     $state.dhcp = 'Disabled'
@@ -174,7 +178,7 @@ function Remove-NetIPAddress {
     Assert-Interface $InterfaceIndex
     $state = Get-WinHostState
     $removed = @($state.addresses | Where-Object { -not $IPAddress -or $_.IPAddress -eq $IPAddress })
-    if (-not $removed) { throw 'No MSFT_NetIPAddress objects found.' }
+    if (-not $removed) { Write-Error 'No MSFT_NetIPAddress objects found.'; return }
     foreach ($entry in $removed) { Invoke-Ip @('address', 'del', "$($entry.IPAddress)/$($entry.PrefixLength)", 'dev', $script:IfName) }
     $state.addresses = @($state.addresses | Where-Object { $removed.IPAddress -notcontains $_.IPAddress })
     Save-WinHostState $state
@@ -238,7 +242,7 @@ function Checkpoint-Computer {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)][string]$Description, [string]$RestorePointType = 'APPLICATION_INSTALL')
     $state = Get-WinHostState
-    $next = 1 + (@($state.restorePoints | ForEach-Object { [int]$_.SequenceNumber }) + 0 | Measure-Object -Maximum).Maximum
+    $next = [int](1 + (@($state.restorePoints | ForEach-Object { [int]$_.SequenceNumber }) + 0 | Measure-Object -Maximum).Maximum)
     $state.restorePoints = @($state.restorePoints) + @([ordered]@{ SequenceNumber = $next; Description = $Description; RestorePointType = $RestorePointType; CreationTime = (Get-Date).ToString('o') })
     Save-WinHostState $state
 }
