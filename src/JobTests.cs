@@ -47,7 +47,6 @@ internal static class JobTests
         {
             ui.Get<TrackBar>("speedSlider").Value = 3;
             assert(pending["TcpWindowSize"].NewValue == "262144", "Speed slider did not stage the suggested RWIN");
-            ui.Set("rwinBytesBox", "Text", "3000000");
             ui.Call("ApplyRwinBytesText", "3000000");
             assert(pending["TcpWindowSize"].NewValue == "3000000" && ui.Get<TrackBar>("rwinSlider").Value == 8, "Typed RWIN not staged");
             ui.Select(ui.Get<Dictionary<string, ComboBox>>("tcpControlCombos")["CongestionProvider"], "bbr2");
@@ -90,7 +89,7 @@ internal static class JobTests
 
         test("Advanced Settings: byte entry moves the slider, a catalog combo stages, hovering shows the inspector", () =>
         {
-            ui.Set("advRwinBytesBox", "Text", "16777216");
+            ui.Get<TextBox>("advRwinBytesBox").Text = "16777216";
             ui.Call("ApplyCustomAdvRwinByteInput");
             assert(ui.Get<TrackBar>("advRwinSlider").Value == 11 && pending["TcpWindowSize"].NewValue == "16777216", "RWIN entry not staged");
             ui.Select(ui.Get<Dictionary<string, ComboBox>>("advancedControlCombos")["NetbtPriority"], "7");
@@ -325,8 +324,6 @@ internal static class JobTests
     private sealed class Driver(MainForm form)
     {
         public T Get<T>(string field) => (T)(typeof(MainForm).GetField(field, Members)?.GetValue(form) ?? typeof(MainForm).GetProperty(field, Members)!.GetValue(form))!;
-
-        public void Set(string field, string property, object value) => Get<object>(field).GetType().GetProperty(property)!.SetValue(Get<object>(field), value);
 
         public object? Call(string method, params object?[] args) => typeof(MainForm).GetMethod(method, Members)!.Invoke(form, args);
 

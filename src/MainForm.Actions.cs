@@ -456,9 +456,9 @@ public sealed partial class MainForm
     private void StageSpeedTestTweaks()
     {
         if (lastSpeedTestReport is not { } r) return;
-        double bdp = r.DownloadMbps * 1_000_000 * Math.Max(1, r.LatencyMs) / 1000.0 / 8.0;
+        var (bdp, autoTuning) = SpeedTester.BandwidthDelay(r.DownloadMbps, r.LatencyMs);
         SetRwinValue((int)Math.Clamp(Math.Round(bdp), 16384, 1073741823));
-        StageSingleSetting("AutoTuningLevel", bdp > 16777216 ? "experimental" : "normal");
+        StageSingleSetting("AutoTuningLevel", autoTuning);
         UpdateUiWithCurrentSettings();
         statusLabel.Text = $"Speed test tweaks staged ({pendingChanges.Count} pending). Click 'Apply Changes' to write.";
     }

@@ -129,11 +129,13 @@ public static class SpeedTester
         // Download, then upload, each with loaded-latency probes running alongside.
         var down = new Meter();
         var (downLoaded, downProbes, downAttempts) = await RunPhaseAsync("Download", 10, down, phaseSeconds, options.ParallelStreams, client, token,
-            (stream, ct) => DownloadStreamAsync(client, down, ct), progress, Progress, latency, jitter, options.EnableBufferbloatCheck);
+            ct => DownloadStreamAsync(client, down, ct), options.EnableBufferbloatCheck,
+            (percent, instant, loaded) => progress?.Report(Progress("Download", percent, instant, down, null, latency, jitter, loaded, Math.Max(0, loaded - latency), $"Download: {instant:N1} Mbps", loaded, 0)));
         Log("Download", "Throughput", $"{down.AverageMbps:N2} Mbps", $"peak {down.PeakMbps:N2} Mbps, {down.Bytes:N0} bytes");
         var up = new Meter();
         var (upLoaded, upProbes, upAttempts) = await RunPhaseAsync("Upload", 55, up, phaseSeconds, options.ParallelStreams, client, token,
-            (stream, ct) => UploadStreamAsync(client, up, ct), progress, (phase, percent, instant, _, _, l, j, loaded, bloat, status, dl, ul) => Progress(phase, percent, instant, down, up, l, j, loaded, bloat, status, dl, ul), latency, jitter, options.EnableBufferbloatCheck);
+            ct => UploadStreamAsync(client, up, ct), options.EnableBufferbloatCheck,
+            (percent, instant, loaded) => progress?.Report(Progress("Upload", percent, instant, down, up, latency, jitter, loaded, Math.Max(0, loaded - latency), $"Upload: {instant:N1} Mbps", 0, loaded)));
         Log("Upload", "Throughput", $"{up.AverageMbps:N2} Mbps", $"peak {up.PeakMbps:N2} Mbps, {up.Bytes:N0} bytes");
 
         var (grade, worstDelta, worstLoaded) = CalculateCompositeBufferbloat(latency, downLoaded, upLoaded);
@@ -153,20 +155,18 @@ public static class SpeedTester
         return report;
     }
 
-    private delegate SpeedTestProgress ProgressFactory(string phase, int percent, double instant, Meter? down, Meter? up, long latency, long jitter, long loaded, long bloat, string status, long dlPing, long ulPing);
-
     /// <summary>
-    /// Runs the streams for the phase duration while probing latency every 250 ms. Returns the
-    /// median loaded latency (0 without a successful probe), the successful probes and the attempts.
+    /// Runs the streams for the phase duration while probing latency every 250 ms, reporting the
+    /// percent done, the current Mbps and the loaded latency after each probe. Returns the median
+    /// loaded latency (0 without a successful probe), the successful probes and the attempts.
     /// </summary>
     private static async Task<(long LoadedMs, int Probes, int Attempts)> RunPhaseAsync(string phase, int basePercent, Meter meter, int seconds, int streams,
-        HttpClient client, CancellationToken token, Func<int, CancellationToken, Task> stream, IProgress<SpeedTestProgress>? progress,
-        ProgressFactory factory, long idleMs, long jitter, bool probeLoaded)
+        HttpClient client, CancellationToken token, Func<CancellationToken, Task> stream, bool probeLoaded, Action<int, double, long> report)
     {
         using var phaseEnd = CancellationTokenSource.CreateLinkedTokenSource(token);
         phaseEnd.CancelAfter(TimeSpan.FromSeconds(seconds));
         meter.Start();
-        var workers = Enumerable.Range(0, Math.Max(1, streams)).Select(i => stream(i, phaseEnd.Token)).ToList();
+        var workers = Enumerable.Range(0, Math.Max(1, streams)).Select(_ => stream(phaseEnd.Token)).ToList();
         var loaded = new List<long>();
         int attempts = 0;
         var clock = Stopwatch.StartNew();
@@ -182,8 +182,7 @@ public static class SpeedTester
             double instant = meter.Sample();
             long loadedMs = loaded.Count > 0 ? ComputeLatencyStats(loaded, loaded.Count).LatencyMs : 0;
             int percent = basePercent + (int)Math.Min(44, clock.Elapsed.TotalSeconds * 45 / seconds);
-            progress?.Report(factory(phase, percent, instant, phase == "Download" ? meter : null, phase == "Upload" ? meter : null, idleMs, jitter, loadedMs,
-                Math.Max(0, loadedMs - idleMs), $"{phase}: {instant:N1} Mbps", phase == "Download" ? loadedMs : 0, phase == "Upload" ? loadedMs : 0));
+            report(percent, instant, loadedMs);
         }
         try { await Task.WhenAll(workers); } catch (Exception) when (!token.IsCancellationRequested) { }
         token.ThrowIfCancellationRequested();
@@ -285,12 +284,22 @@ public static class SpeedTester
         };
     }
 
+    /// <summary>
+    /// Bytes in flight for the bandwidth and round trip (at least 1 ms), and the Auto-Tuning level
+    /// that window needs: experimental beyond 16 MB, else normal.
+    /// </summary>
+    internal static (double Bytes, string AutoTuning) BandwidthDelay(double mbps, long latencyMs)
+    {
+        double bytes = mbps * 1_000_000 * Math.Max(1, latencyMs) / 1000.0 / 8.0;
+        return (bytes, bytes > 16777216 ? "experimental" : "normal");
+    }
+
     /// <summary>Advice from the measured figures; the BDP line is what "Apply tweaks" stages.</summary>
     private static List<string> Recommend(double downMbps, long latencyMs, long jitterMs, long bloatMs, double loss)
     {
         var advice = new List<string>();
-        double bdp = downMbps * 1_000_000 * Math.Max(1, latencyMs) / 1000.0 / 8.0;
-        advice.Add($"Bandwidth-delay product is {bdp / 1048576.0:N2} MB: stage an RWIN of at least that size and Auto-Tuning '{(bdp > 16777216 ? "experimental" : "normal")}'.");
+        var (bdp, autoTuning) = BandwidthDelay(downMbps, latencyMs);
+        advice.Add($"Bandwidth-delay product is {bdp / 1048576.0:N2} MB: stage an RWIN of at least that size and Auto-Tuning '{autoTuning}'.");
         if (bloatMs > 30) advice.Add($"Latency rises {bloatMs} ms under load: enable SQM / Smart Queue Management on your router and review QoS policies.");
         if (jitterMs > 10) advice.Add($"Jitter of {jitterMs} ms: prefer a wired connection and review the Gaming & Latency tab.");
         if (loss > 0) advice.Add($"{loss:N1}% probe loss: check cabling, Wi-Fi signal and driver power saving.");
