@@ -157,6 +157,8 @@ internal static class JobTests
             list.SelectedItem = "FennoRio-cs2";
             ui.Run("RemoveSelectedQosAsync");
             assert(!list.Items.Contains("FennoRio-cs2") && !NetworkService.GetActiveQosPolicies().Contains("FennoRio-cs2"), "QoS policy not removed");
+            ui.Run("ShowCustomQosDialogAsync", dialogValue: "game.exe");
+            assert(list.Items.Contains("FennoRio-game.exe"), "Custom QoS policy not created");
             var combo = ui.Get<Dictionary<string, ComboBox>>("driverControlCombos")["*FlowControl"];
             combo.SelectedItem = combo.Items.Cast<DriverChoice>().First(c => c.Value == "0");
             ui.Run("ApplyDriverPropertiesAsync");
@@ -203,6 +205,9 @@ internal static class JobTests
             var errors = ui.Answer(() => ui.Call("LaunchExternalTcpOptimizer"), () => File.Exists(Path.Combine(state, "opened.log")));
             assert(errors.Count == 0 && File.ReadAllText(Path.Combine(state, "opened.log")).Contains("TCPOptimizer.exe launched"), "External optimizer not launched: " + string.Join(" | ", errors));
             File.Delete("TCPOptimizer.exe");
+            string report = Path.Combine(state, "benchmark.txt");
+            ui.Answer(() => ui.Call("GenerateBenchmarkReport"), dialogValue: report);
+            assert(File.Exists(report) && File.ReadAllText(report).Contains(nic.Name + " ("), "Benchmark report not exported");
         });
 
         test("Diagnostics: adapter grid, ping, MTU, IPv4/IPv6 duel, socket monitor, DNS benchmark and bufferbloat", () =>
@@ -246,9 +251,12 @@ internal static class JobTests
             ui.Run("CreateManualSnapshotAsync");
             var snapshot = BackupService.LoadAllBackups().Select(b => b.Snapshot).First(s => s.Label == "manual");
             assert(snapshot.Recovery.Count(e => e.Kind == "registry") == Catalog.GlobalSettings.Where(d => !d.RegistryPath.Contains(':')).Select(d => (d.RegistryPath + "\\" + d.ValueName).ToLowerInvariant()).Distinct().Count(), "Snapshot incomplete");
-            string file = Path.Combine(BackupService.TestDirectory!, "exported.json");
-            BackupService.ExportSnapshot(snapshot, file);
-            assert(BackupService.ImportBackup(file)?.Recovery.Count == snapshot.Recovery.Count, "Export/import lost values");
+            string file = Path.Combine(state, "exported.json");
+            var list = ui.Get<ListBox>("backupsListBox");
+            list.SelectedItem = list.Items.Cast<BackupListItem>().First(b => b.Snapshot.Id == snapshot.Id);
+            ui.Run("ExportBackupAsync", dialogValue: file);
+            var imported = ui.Answer(() => ui.Call("ImportBackup"), dialogValue: file);
+            assert(imported.Any(m => m.Contains($"with {snapshot.Recovery.Count} recoverable values")), "Export/import lost values");
             ui.Call("OpenDirectory", BackupService.BackupDirectory);
             ui.Call("OpenUrl", "https://fennorio.example/");
             ui.Wait(() => File.ReadAllText(Path.Combine(state, "opened.log")) is var opened && opened.Contains(BackupService.BackupDirectory) && opened.Contains("https://fennorio.example/"));
@@ -359,6 +367,13 @@ internal static class JobTests
                     {
                         Descendants(custom).OfType<TextBox>().First().Text = dialogValue ?? "";
                         custom.DialogResult = DialogResult.OK;
+                        continue;
+                    }
+                    if (Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.Text is "Save" or "Open") is { } openSave)
+                    {
+                        // Mono's file dialog: the file name is typed, then Save or Open clicked.
+                        Descendants(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = dialogValue ?? "";
+                        openSave.PerformClick();
                         continue;
                     }
                     messages.Add(dialog.GetType().GetField("msgbox_text", Members)?.GetValue(dialog) as string ?? dialog.Text);

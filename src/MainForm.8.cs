@@ -174,6 +174,23 @@ internal static class UiSmokeTests
         }
     }
 
+    // Mono's DrawToBitmap paints a form's own background but none of its child controls. Under
+    // Mono (run on Xvfb) the window is therefore shown at the screen's origin and captured from the
+    // screen.
+    internal static readonly bool CaptureFromScreen = Type.GetType("Mono.Runtime") != null;
+
+    internal static void Capture(Form form, Bitmap bitmap)
+    {
+        if (!CaptureFromScreen)
+        {
+            form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+            return;
+        }
+        form.Refresh();
+        using var graphics = Graphics.FromImage(bitmap);
+        graphics.CopyFromScreen(form.Location, Point.Empty, form.Size);
+    }
+
     public static int Run()
     {
         string root = Path.Combine(Environment.CurrentDirectory, "test-artifacts", "ui");
@@ -188,7 +205,7 @@ internal static class UiSmokeTests
         form.StartPosition = FormStartPosition.Manual;
         // Manual start position is required for Location to apply. The far-off coordinates keep
         // the window out of view while it still renders.
-        form.Location = new Point(-20000, -20000);
+        form.Location = CaptureFromScreen ? Point.Empty : new Point(-20000, -20000);
         form.ShowInTaskbar = false;
         form.Show();
         var timer = Stopwatch.StartNew();
@@ -242,7 +259,7 @@ internal static class UiSmokeTests
                 }
 
                 using var bitmap = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+                Capture(form, bitmap);
                 // Files are named by tab index and window width, for example tab-2-1080.png.
                 bitmap.Save(Path.Combine(root, $"tab-{index}-{size.Width}.png"));
 
@@ -254,7 +271,7 @@ internal static class UiSmokeTests
                         nested.SelectedIndex = sub;
                         Application.DoEvents();
                         using var subBitmap = new Bitmap(form.Width, form.Height);
-                        form.DrawToBitmap(subBitmap, new Rectangle(0, 0, form.Width, form.Height));
+                        Capture(form, subBitmap);
                         subBitmap.Save(Path.Combine(root, $"tab-{index}-sub-{sub}-{size.Width}.png"));
                     }
                     // Resets the nested control to its first page so the next window size starts
@@ -268,7 +285,7 @@ internal static class UiSmokeTests
                 target.AutoScrollPosition = new Point(0, 2000);
                 Application.DoEvents();
                 using var lowerBitmap = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(lowerBitmap, new Rectangle(0, 0, form.Width, form.Height));
+                Capture(form, lowerBitmap);
                 lowerBitmap.Save(Path.Combine(root, $"tab-{index}-lower-{size.Width}.png"));
                 // Scrolls back to the top so the next tab and size start unscrolled.
                 target.AutoScrollPosition = Point.Empty;

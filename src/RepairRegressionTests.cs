@@ -627,7 +627,7 @@ internal static class RepairRegressionTests
             using var splash = new SplashScreenForm();
             // Placed far off screen so the form can be shown and painted without appearing on the
             // desktop.
-            splash.Location = new Point(-20000, -20000);
+            splash.Location = UiSmokeTests.CaptureFromScreen ? Point.Empty : new Point(-20000, -20000);
             splash.Show();
             splash.UpdateProgress(50, "Interrogating network adapters and active TCP stack...");
             // Pumps pending messages so the progress update is painted before the form is
@@ -637,7 +637,7 @@ internal static class RepairRegressionTests
             Directory.CreateDirectory(artifactDir);
             using (var bitmap = new Bitmap(splash.Width, splash.Height))
             {
-                splash.DrawToBitmap(bitmap, new Rectangle(0, 0, splash.Width, splash.Height));
+                UiSmokeTests.Capture(splash, bitmap);
                 bitmap.Save(Path.Combine(artifactDir, "splash-screen.png"));
             }
             splash.Close();

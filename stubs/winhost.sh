@@ -96,7 +96,8 @@ inside() {
     if [ -n "${DISPLAY:-}" ] && [ -S "/tmp/.X11-unix/X${DISPLAY#*:}" ]; then
         mono "$EXE" "$@"
     else
-        xvfb-run -a -s "-screen 0 1920x1080x24" mono "$EXE" "$@"
+        # The window itself opens under a window manager, which maximizes it as Windows does.
+        xvfb-run -a -s "-screen 0 1920x1080x24" bash -c '{ [ $# -gt 1 ] || openbox; } 2>/dev/null & exec mono "$@"' _ "$EXE" "$@"
     fi
 }
 
