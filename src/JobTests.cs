@@ -222,7 +222,12 @@ internal static class JobTests
             assert((ui.Get<DataGridView>("dualStackGrid").Rows[0].Cells[1].Value as string)!.EndsWith(" ms"), "Duel gave no IPv4 latency");
             ui.Call("RefreshSocketSnapshot");
             assert((int)ui.Get<DataGridView>("socketSummaryGrid").Rows[1].Cells[1].Value >= 1, "Socket monitor missed the listening server");
-            assert(Task.Run(DnsFailoverTester.BenchmarkResolversAsync).GetAwaiter().GetResult().Count(r => r.Success) == 7, "DNS benchmark failed");
+            var diagnostics = ui.Get<TabControl>("mainTabs").TabPages[8];
+            var dnsButton = Driver.FindButton(diagnostics, "⏱ Benchmark DNS Resolvers");
+            Driver.Click(dnsButton);
+            ui.Wait(() => dnsButton.Enabled);
+            var dnsRows = Driver.Descendants(diagnostics).OfType<DataGridView>().Single(g => g.Columns[0].HeaderText == "Resolver").Rows.Cast<DataGridViewRow>();
+            assert(dnsRows.Count() == 7 && dnsRows.All(r => r.Cells[3].Value as string == "Reachable"), "DNS benchmark failed");
             ui.Run("RunBufferbloatBenchmarkAsync");
             assert(ui.Get<Label>("bufferbloatGradeLabel").Text.StartsWith("Bufferbloat grade: A"), "Bufferbloat not graded");
         });

@@ -3,8 +3,10 @@
  * mapped onto this library by the MONO_CONFIG file that winhost.sh writes. It also supplies
  * getifaddrs for Mono's libc calls so the adapter carries a Windows GUID identity.
  *
- * - AttachConsole, SendMessage, WindowFromPoint: no native windows exist under Mono's X11 driver,
- *   so they succeed without effect.
+ * - AttachConsole, SendMessage: no native consoles or window procedures exist under Mono's X11
+ *   driver, so they succeed without effect.
+ * - WindowFromPoint: the X window under the point on $DISPLAY (libX11, loaded when first asked);
+ *   Mono's X11 driver uses X window ids as window handles.
  * - GetExtendedTcpTable: the machine's real IPv4 TCP table, read from /proc/net/tcp.
  * - Wlan*: a device stand-in. Its one interface is $WINHOST_GUID; the networks it "hears" are the
  *   lines "ssid|bssid|signal|phy|kHz|secured" of $WINHOST_STATE/wlan-networks.txt, and its
@@ -13,6 +15,7 @@
  *   $WINHOST_HIDE (the other end of the virtual cable) left out.
  */
 #define _GNU_SOURCE
+#include <dlfcn.h>
 #include <ifaddrs.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -24,7 +27,29 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } guid_t;
 int AttachConsole(int pid) { (void)pid; return 1; }
 void *SendMessage(void *hwnd, int msg, void *wparam, void *lparam) { (void)hwnd; (void)msg; (void)wparam; (void)lparam; return NULL; }
 void *SendMessageW(void *hwnd, int msg, void *wparam, void *lparam) { return SendMessage(hwnd, msg, wparam, lparam); }
-void *WindowFromPoint(int64_t point) { (void)point; return NULL; }
+
+typedef unsigned long xwindow_t;
+
+void *WindowFromPoint(int64_t point)
+{
+    static void *display;
+    static xwindow_t (*root_window)(void *, int);
+    static int (*default_screen)(void *);
+    static int (*translate)(void *, xwindow_t, xwindow_t, int, int, int *, int *, xwindow_t *);
+    if (!display) {
+        void *x11 = dlopen("libX11.so.6", RTLD_LAZY);
+        void *(*open_display)(const char *) = x11 ? (void *(*)(const char *))dlsym(x11, "XOpenDisplay") : NULL;
+        if (!open_display || !(display = open_display(NULL))) return NULL;
+        root_window = (xwindow_t (*)(void *, int))dlsym(x11, "XRootWindow");
+        default_screen = (int (*)(void *))dlsym(x11, "XDefaultScreen");
+        translate = (int (*)(void *, xwindow_t, xwindow_t, int, int, int *, int *, xwindow_t *))dlsym(x11, "XTranslateCoordinates");
+    }
+    int x = (int32_t)point, y = (int32_t)(point >> 32), local_x, local_y;
+    xwindow_t root = root_window(display, default_screen(display)), window = root, child;
+    /* Descends from the root through the mapped child that holds the point. */
+    while (translate(display, root, window, x, y, &local_x, &local_y, &child) && child) window = child;
+    return window == root ? NULL : (void *)window;
+}
 
 /* ---- iphlpapi ---- */
 
