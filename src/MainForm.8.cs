@@ -204,7 +204,8 @@ internal static class UiSmokeTests
         form.WindowState = FormWindowState.Normal;
         form.StartPosition = FormStartPosition.Manual;
         // Manual start position is required for Location to apply. The far-off coordinates keep
-        // the window out of view while it still renders.
+        // the window out of view while it still renders. Under Mono it is captured from the screen
+        // instead, so it is placed at the origin (see Capture).
         form.Location = CaptureFromScreen ? Point.Empty : new Point(-20000, -20000);
         form.ShowInTaskbar = false;
         form.Show();

@@ -227,7 +227,7 @@ public sealed partial class MainForm
             speedSlider.Value = NetworkService.GetSavedConnectionSpeed(speedSlider.Value);
             speedValueLabel.Text = "Connection speed: " + ConnectionSpeeds[speedSlider.Value - 1].Label;
             speedHintLabel.Text = "Suggested receive window: " + RwinSteps[ConnectionSpeeds[speedSlider.Value - 1].RwinStep].DisplayText;
-            SyncAdvRwinSliderWithCurrent();
+            SyncRwinSliderWithCurrent();
         }
         finally
         {

@@ -626,7 +626,7 @@ internal static class RepairRegressionTests
         {
             using var splash = new SplashScreenForm();
             // Placed far off screen so the form can be shown and painted without appearing on the
-            // desktop.
+            // desktop. Under Mono it is captured from the screen, so it is placed at the origin.
             splash.Location = UiSmokeTests.CaptureFromScreen ? Point.Empty : new Point(-20000, -20000);
             splash.Show();
             splash.UpdateProgress(50, "Interrogating network adapters and active TCP stack...");
