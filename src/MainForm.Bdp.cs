@@ -274,7 +274,7 @@ public sealed partial class MainForm
         // The staged level uses only two thresholds: below 1,048,576 bytes it stages restricted,
         // above 16,777,216 bytes experimental, otherwise normal. So 50 Mbps at 5 ms stages
         // restricted.
-        string recommendedAutoTune = bdpBytes > 16777216 ? "experimental" : bdpBytes < 1048576 ? "restricted" : "normal";
+        string recommendedAutoTune = SpeedTester.AutoTuningLevelFor(bdpBytes);
 
         // The on-screen combo is synced only if it exists, but the pending change is staged either
         // way.

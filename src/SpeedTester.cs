@@ -286,13 +286,16 @@ public static class SpeedTester
 
     /// <summary>
     /// Bytes in flight for the bandwidth and round trip (at least 1 ms), and the Auto-Tuning level
-    /// that window needs: experimental beyond 16 MB, else normal.
+    /// that window needs, by the rule the BDP tab stages with.
     /// </summary>
     internal static (double Bytes, string AutoTuning) BandwidthDelay(double mbps, long latencyMs)
     {
         double bytes = mbps * 1_000_000 * Math.Max(1, latencyMs) / 1000.0 / 8.0;
-        return (bytes, bytes > 16777216 ? "experimental" : "normal");
+        return (bytes, AutoTuningLevelFor(bytes));
     }
+
+    /// <summary>The Auto-Tuning level staged for a bandwidth-delay product: restricted below 1 MB, experimental beyond 16 MB, else normal.</summary>
+    internal static string AutoTuningLevelFor(double bdpBytes) => bdpBytes > 16777216 ? "experimental" : bdpBytes < 1048576 ? "restricted" : "normal";
 
     /// <summary>Advice from the measured figures; the BDP line is what "Apply tweaks" stages.</summary>
     private static List<string> Recommend(double downMbps, long latencyMs, long jitterMs, long bloatMs, double loss)
