@@ -150,7 +150,7 @@ public sealed partial class MainForm
             customBtn.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             customBtn.Margin = new Padding(5, 1, 2, 1);
 
-            customBtn.Click += (_, _) =>
+            EventHandler openCustomDialog = (_, _) =>
             {
                 var cur = GetCurrentValue(item.Key);
                 // Trailing spaces and colons are trimmed from the label for the dialog title. The
@@ -163,6 +163,7 @@ public sealed partial class MainForm
                     StageSingleAdvancedSetting(item.Key, dlg.CustomValue);
                 }
             };
+            customBtn.Click += openCustomDialog;
 
             Action setHover = () => OnAdvancedItemHover(item);
             Action clearHover = () => { if (advHelpLabel != null) advHelpLabel.Text = "Hover over any advanced setting row to preview its registry path, impact, baseline/optimal values, and safety notes."; };
@@ -191,7 +192,9 @@ public sealed partial class MainForm
                 // stops each of those selections from staging a change of its own. The KeyDown and
                 // Leave handlers below do not check this flag.
                 if (isUpdatingUi) return;
-                StageSingleAdvancedSetting(item.Key, combo.Text.Trim());
+                // The "Enter Custom Value" entry opens the Custom... dialog and stages nothing itself.
+                if (combo.Text.Contains("Enter Custom Value")) openCustomDialog(combo, EventArgs.Empty);
+                else StageSingleAdvancedSetting(item.Key, combo.Text.Trim());
             };
 
             combo.KeyDown += (_, e) =>

@@ -66,8 +66,14 @@ internal static class JobTests
             ui.Stage("AutoTuningLevel", "restricted");
             ui.Stage("DnsPriority", "6");
             ui.Stage("TcpAckFrequency", "1");
+            ui.Get<TextBox>("mtuBox").Text = "1400";
+            ui.Call("StageMtuText");
             var answers = ui.Run("ApplyPendingChangesAsync");
-            assert(pending.Count == 0 && answers.Any(m => m.Contains("Successfully applied all 3")), "Apply did not finish: " + string.Join(" | ", answers));
+            assert(pending.Count == 0 && answers.Any(m => m.Contains("Successfully applied all 4")), "Apply did not finish: " + string.Join(" | ", answers));
+            ui.Get<TextBox>("mtuBox").Text = "1500";
+            ui.Call("StageMtuText");
+            assert(pending.TryGetValue("MTU", out var mtu) && mtu.NewValue == "1500", "The adapter's former MTU was not staged");
+            ui.Clear();
             assert(TcpInspection.Read()["autotuninglevel"] == "restricted", "netsh global not written");
             assert(Dword(@"SYSTEM\CurrentControlSet\Services\Tcpip\ServiceProvider", "DnsPriority") == 6 && Dword(nicKey, "TcpAckFrequency") == 1, "Registry values not written");
             var snapshot = BackupService.LoadAllBackups().Select(b => b.Snapshot).First(s => s.Label == "pre-apply");
@@ -94,6 +100,8 @@ internal static class JobTests
             assert(ui.Get<TrackBar>("advRwinSlider").Value == 11 && pending["TcpWindowSize"].NewValue == "16777216", "RWIN entry not staged");
             ui.Select(ui.Get<Dictionary<string, ComboBox>>("advancedControlCombos")["NetbtPriority"], "7");
             assert(pending["NetbtPriority"].NewValue == "7", "Advanced combo not staged");
+            ui.Answer(() => ui.Select(ui.Get<Dictionary<string, ComboBox>>("advancedControlCombos")["NetbtPriority"], "[✎ Enter Custom Value...]"), dialogValue: "9");
+            assert(pending["NetbtPriority"].NewValue == "9", "Custom entry staged " + pending["NetbtPriority"].NewValue);
             ui.Call("OnAdvancedItemHover", Catalog.AdvancedGroupsLeft[0].Items[0]);
             assert(ui.Get<Label>("advHelpLabel").Text.Contains("FEATURE_MAXCONNECTIONSPER1_0SERVER"), "Inspector text missing");
             ui.Clear();
@@ -139,8 +147,8 @@ internal static class JobTests
             assert(PowerShell("(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses -join ','", nic) == "8.8.8.8,8.8.4.4", "DNS not applied");
             assert(Registry.LocalMachine.OpenSubKey(nicKey)!.GetValue("NameServer") as string == "8.8.8.8,8.8.4.4", "NameServer not written");
             ui.Get<ComboBox>("dnsPresetCombo").SelectedIndex = Catalog.DnsResolvers.FindIndex(r => r.Id == "dhcp");
-            ui.Run("ApplySelectedDnsAsync");
-            assert(Registry.LocalMachine.OpenSubKey(nicKey)!.GetValue("NameServer") as string == "", "DHCP DNS not restored");
+            var answers = ui.Run("ApplySelectedDnsAsync");
+            assert(answers.Any(m => m.StartsWith("DNS configuration verified.")) && Registry.LocalMachine.OpenSubKey(nicKey)!.GetValue("NameServer") as string == "", "DHCP DNS not restored: " + string.Join(" | ", answers));
             var editor = ui.Get<TextBox>("hostsEditorBox");
             editor.Text += "\r\n127.0.0.1 telemetry.example.com";
             ui.Run("SaveHostsContentAsync");
@@ -166,6 +174,7 @@ internal static class JobTests
             assert(NetworkService.ReadDriverProperty(driver, "*FlowControl") == "0", "Driver property not written");
             ui.Run("DisableDriverPowerThrottlingAsync");
             assert(NetworkService.ReadDriverProperty(driver, "*EnergyEfficientEthernet") == "0" && NetworkService.ReadDriverProperty(driver, "EnableGreenEthernet") == "0", "Power saving not disabled");
+            assert((ui.Get<Dictionary<string, ComboBox>>("driverControlCombos")["*EnergyEfficientEthernet"].SelectedItem as DriverChoice)?.Value == "0", "Driver rows not refreshed");
         });
 
         test("Wi-Fi & IPv6: WLAN snapshot and crowding, autoconfiguration switch, protocol bindings and precedence", () =>
@@ -229,7 +238,7 @@ internal static class JobTests
             var dnsRows = Driver.Descendants(diagnostics).OfType<DataGridView>().Single(g => g.Columns[0].HeaderText == "Resolver").Rows.Cast<DataGridViewRow>();
             assert(dnsRows.Count() == 7 && dnsRows.All(r => r.Cells[3].Value as string == "Reachable"), "DNS benchmark failed");
             ui.Run("RunBufferbloatBenchmarkAsync");
-            assert(ui.Get<Label>("bufferbloatGradeLabel").Text.StartsWith("Bufferbloat grade: A"), "Bufferbloat not graded");
+            assert(ui.Get<Label>("bufferbloatGradeLabel").Text.StartsWith("Bufferbloat grade: A") && ui.Get<Label>("bufferbloatDetailLabel").Text.StartsWith("Idle "), "Bufferbloat not graded");
         });
 
         test("Speed Test: a Quick run measures the transfer, stages its tweaks, copies the report; Stop cancels a run", () =>

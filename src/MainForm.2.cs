@@ -58,8 +58,8 @@ public sealed partial class MainForm : Form
         // Catalog.DnsResolvers.
         foreach (var res in Catalog.DnsResolvers) dnsPresetCombo.Items.Add(res.Name);
         // The first entry is selected before the handler is attached, so OnDnsPresetChanged does
-        // not run during construction, while the DNS text boxes below do not exist yet. With an
-        // empty catalog, nothing is selected.
+        // not run while the DNS text boxes below do not exist yet; it fills them once they do.
+        // With an empty catalog, nothing is selected.
         if (dnsPresetCombo.Items.Count > 0) dnsPresetCombo.SelectedIndex = 0;
         dnsPresetCombo.SelectedIndexChanged += (_, _) => OnDnsPresetChanged();
         dnsPanel.Controls.Add(dnsPresetCombo);
@@ -71,6 +71,7 @@ public sealed partial class MainForm : Form
         dnsPanel.Controls.Add(new Label { Text = "Secondary IPv4 DNS Server:", Font = Theme.BodyBoldFont, ForeColor = Theme.DarkText, AutoSize = true });
         secondaryDnsBox = new TextBox { Width = 760, Font = Theme.BodyFont, Margin = new Padding(0, 4, 0, 18) };
         dnsPanel.Controls.Add(secondaryDnsBox);
+        OnDnsPresetChanged();
 
         var dnsBtns = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight };
         var applyDnsBtn = Theme.CreateButton("✔ Apply DNS to Active Adapter", Theme.Turquoise, Color.White, false, 34);

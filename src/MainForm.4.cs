@@ -87,6 +87,7 @@ public sealed partial class MainForm : Form
 
         // The outcome is audited whether it succeeded or not.
         BackupService.LogAudit($"Driver power-saving result success={ok}: {msg}");
+        await RefreshAllDataAsync();
         MessageBox.Show(this, msg, "NIC Power Optimization", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
     }
 

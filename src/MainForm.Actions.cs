@@ -75,7 +75,8 @@ public sealed partial class MainForm
         try
         {
             var (ok, msg) = await Task.Run(operation);
-            statusLabel.Text = msg;
+            // Command output can span lines; the status bar shows it on one.
+            statusLabel.Text = string.Join(" ", msg.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
             return (ok, msg);
         }
         catch (Exception ex)
@@ -329,7 +330,7 @@ public sealed partial class MainForm
             statusLabel.Text = "MTU must be a whole number from 576 to 9000.";
             return;
         }
-        if (!pendingChanges.ContainsKey("MTU") && mtu == ExtractFirstInt(GetCurrentValue("MTU"), selectedAdapter?.CurrentMtu ?? 1500)) return;
+        if (!pendingChanges.ContainsKey("MTU") && mtu == (selectedAdapter?.CurrentMtu ?? 1500)) return;
         StageSingleSetting("MTU", mtu.ToString(), "Adapter MTU");
     }
 
@@ -338,8 +339,11 @@ public sealed partial class MainForm
         bufferbloatRunButton.Enabled = false;
         try
         {
-            var progress = new Progress<SpeedTestProgress>(p => bufferbloatDetailLabel.Text = $"{p.StatusMessage}  (idle {p.LatencyMs} ms, loaded {p.LoadedLatencyMs} ms)");
+            // Reports still queued when the run ends would overwrite the result line.
+            bool finished = false;
+            var progress = new Progress<SpeedTestProgress>(p => { if (!finished) bufferbloatDetailLabel.Text = $"{p.StatusMessage}  (idle {p.LatencyMs} ms, loaded {p.LoadedLatencyMs} ms)"; });
             var report = await SpeedTester.RunSpeedTestAsync(new SpeedTestOptions(Duration: SpeedTestDuration.Quick), progress, CancellationToken.None);
+            finished = true;
             bufferbloatGradeLabel.Text = "Bufferbloat grade: " + report.BufferbloatGrade;
             bufferbloatDetailLabel.Text = $"Idle {report.LatencyMs} ms • download load {report.DownloadLoadedLatencyMs} ms (+{report.DownloadBufferbloatDeltaMs}) • upload load {report.UploadLoadedLatencyMs} ms (+{report.UploadBufferbloatDeltaMs}) • {report.DownloadMbps:N1} / {report.UploadMbps:N1} Mbps";
         }

@@ -419,13 +419,22 @@ public static class NetworkService
                         // Mono's Ping can still count a finished send as in progress, so each probe
                         // uses its own Ping.
                         using var probePing = new Ping();
-                        var payloadTask = probePing.SendPingAsync(host, 1200, new byte[payload], new PingOptions(64, true));
-                        // The outer 1300 ms limit is slightly longer than the 1200 ms ping
-                        // timeout. A hung send is reported as TimedOut, which makes ProbeMtuAsync
-                        // throw; the catch below then moves to the next host.
-                        if (await Task.WhenAny(payloadTask, Task.Delay(1300)) != payloadTask)
-                            return IPStatus.TimedOut;
-                        return (await payloadTask).Status;
+                        try
+                        {
+                            var payloadTask = probePing.SendPingAsync(host, 1200, new byte[payload], new PingOptions(64, true));
+                            // The outer 1300 ms limit is slightly longer than the 1200 ms ping
+                            // timeout. A hung send is reported as TimedOut, which makes ProbeMtuAsync
+                            // throw; the catch below then moves to the next host.
+                            if (await Task.WhenAny(payloadTask, Task.Delay(1300)) != payloadTask)
+                                return IPStatus.TimedOut;
+                            return (await payloadTask).Status;
+                        }
+                        // Mono throws "Message too long" for a probe larger than the path instead
+                        // of returning PacketTooBig.
+                        catch (Exception ex) when (ex.GetBaseException() is System.Net.Sockets.SocketException { SocketErrorCode: System.Net.Sockets.SocketError.MessageSize })
+                        {
+                            return IPStatus.PacketTooBig;
+                        }
                     });
                     // Only results in 576..1500 are returned; anything else falls through to the
                     // next host.
