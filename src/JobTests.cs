@@ -205,6 +205,7 @@ internal static class JobTests
             ui.Run("ResetNetworkStackAsync");
             assert(int.Parse(PowerShell("@(Get-ComputerRestorePoint).Count", nic)) >= 3, "Restore points not created");
             assert(File.ReadAllText(Path.Combine(state, "netsh.log")).Contains("winsock reset") && File.Exists(Path.Combine(state, "ipconfig.log")), "Resets not run");
+            ui.Run("SetupDirectLanBridgeAsync", dialogValue: "Peer");
             ui.Run("SetupDirectLanBridgeAsync", dialogValue: "Host");
             assert(PowerShell("(Get-NetIPInterface -InterfaceIndex $a.ifIndex -AddressFamily IPv4).Dhcp", nic) == "Disabled", "Bridge address not set");
             ui.Run("SetupDirectLanBridgeAsync", dialogValue: "Revert to DHCP");
@@ -221,7 +222,7 @@ internal static class JobTests
 
         test("Diagnostics: adapter grid, ping, MTU, IPv4/IPv6 duel, socket monitor, DNS benchmark and bufferbloat", () =>
         {
-            assert(ui.Get<DataGridView>("adapterInfoGrid").Rows.Cast<DataGridViewRow>().Any(r => r.Cells[0].Value as string == nic.Name), "Adapter grid empty");
+            assert(ui.Get<DataGridView>("adapterInfoGrid").Rows.Cast<DataGridViewRow>().Any(r => r.Cells[0].Value as string == nic.Name && r.Cells[5].Value as string == "192.168.77.1"), "Adapter grid empty or without its gateway");
             ui.Run("RunPingTestAsync");
             var ping = ui.Get<DataGridView>("pingGrid").Rows[0];
             assert(ping.Cells[1].Value as string == "1.1.1.1" && ping.Cells[5].Value as string == "0%", "Ping failed");

@@ -13,14 +13,20 @@
  *   automatic-connection switch is kept in $WINHOST_STATE/wlan-autoconf.
  * - winhost_getifaddrs: the real list, with $WINHOST_IFNAME renamed to $WINHOST_GUID and
  *   $WINHOST_HIDE (the other end of the virtual cable) left out.
+ * - open: preloaded (LD_PRELOAD), it answers /proc/net/route, where Mono looks up an adapter's
+ *   gateways by name, from the live routing table with $WINHOST_IFNAME renamed to $WINHOST_GUID.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
+#include <fcntl.h>
 #include <ifaddrs.h>
+#include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/mman.h>
+#include <unistd.h>
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } guid_t;
 
@@ -235,4 +241,32 @@ int winhost_getifaddrs(struct ifaddrs **list)
         entry = entry->ifa_next;
     }
     return 0;
+}
+
+/* ---- libc open: /proc/net/route under the adapter's GUID identity ---- */
+
+int open(const char *path, int flags, ...)
+{
+    static int (*real_open)(const char *, int, ...);
+    if (!real_open) real_open = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, "open");
+    va_list args;
+    va_start(args, flags);
+    mode_t mode = (flags & (O_CREAT | O_TMPFILE)) ? va_arg(args, mode_t) : 0;
+    va_end(args);
+    const char *ifname = getenv("WINHOST_IFNAME"), *guid = getenv("WINHOST_GUID");
+    if (!ifname || !guid || strcmp(path, "/proc/net/route") != 0) return real_open(path, flags, mode);
+    int fd = real_open(path, O_RDONLY);
+    FILE *in = fd < 0 ? NULL : fdopen(fd, "r");
+    if (!in) return fd;
+    /* A fresh in-memory copy of the table on each open; lines start with the interface name. */
+    int copy = memfd_create("route", 0);
+    size_t length = strlen(ifname);
+    char line[512];
+    while (copy >= 0 && fgets(line, sizeof line, in)) {
+        if (strncmp(line, ifname, length) == 0 && line[length] == '\t') dprintf(copy, "%s%s", guid, line + length);
+        else dprintf(copy, "%s", line);
+    }
+    fclose(in);
+    if (copy >= 0) lseek(copy, 0, SEEK_SET);
+    return copy;
 }

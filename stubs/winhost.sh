@@ -71,6 +71,11 @@ inside() {
     ip link set "$IFNAME" mtu 1500 up
     ip address add 192.168.77.10/24 dev "$IFNAME"
     ip route add default via 192.168.77.1 dev "$IFNAME"
+    # The gateway answers pings; its address sits on the hidden end.
+    ip address add 192.168.77.1/32 dev "$PEER"
+    # Windows removes each address on its own; Linux would drop a subnet's other addresses with
+    # its first one.
+    echo 1 > "/proc/sys/net/ipv4/conf/$IFNAME/promote_secondaries"
     # No name server is reachable here, so lookups fail at once; the pinged addresses resolve
     # (Mono looks an address up before pinging it) through the hosts file.
     { cat /etc/hosts; for a in $PINGED_V4 $PINGED_V6; do echo "$a pinged-${a//[.:]/-}.invalid"; done; } > "$STATE/hosts.netns"
@@ -88,6 +93,8 @@ inside() {
     trap 'kill "$SERVER_PID" 2>/dev/null || true' EXIT
 
     export MONO_REGISTRY_PATH="$STATE/registry" HOME="$STATE/home" MONO_CONFIG="$STATE/mono-config"
+    # Preloaded, the stand-in library shows the adapter's routes to Mono under its GUID identity.
+    export LD_PRELOAD="$BUILD/libwinhost.so"
     export WINHOST_STATE="$STATE" WINHOST_GUID="$GUID" WINHOST_IFNAME="$IFNAME" WINHOST_HIDE="$PEER" WINHOST_PWSH="$BUILD/pwsh/pwsh"
     export DOTNET_ROOT="${DOTNET_ROOT:-$(dirname "$(readlink -f "$(command -v dotnet)")")}"
     export PSModulePath="$STUBS" POWERSHELL_TELEMETRY_OPTOUT=1 POWERSHELL_UPDATECHECK=Off DOTNET_CLI_TELEMETRY_OPTOUT=1
