@@ -253,8 +253,9 @@ int open(const char *path, int flags, ...)
     va_start(args, flags);
     mode_t mode = (flags & (O_CREAT | O_TMPFILE)) ? va_arg(args, mode_t) : 0;
     va_end(args);
+    if (strcmp(path, "/proc/net/route") != 0) return real_open(path, flags, mode);
     const char *ifname = getenv("WINHOST_IFNAME"), *guid = getenv("WINHOST_GUID");
-    if (!ifname || !guid || strcmp(path, "/proc/net/route") != 0) return real_open(path, flags, mode);
+    if (!ifname || !guid) return real_open(path, flags, mode);
     int fd = real_open(path, O_RDONLY);
     FILE *in = fd < 0 ? NULL : fdopen(fd, "r");
     if (!in) return fd;
