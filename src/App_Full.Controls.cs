@@ -202,9 +202,9 @@ public sealed partial class MainForm
                 if (e.KeyCode == Keys.Enter)
                 {
                     // Keeps the Enter key from being passed on to the control once the value is
-                    // staged.
+                    // staged. The "Enter Custom Value" entry (left by a cancelled dialog) is no value.
                     e.SuppressKeyPress = true;
-                    StageSingleAdvancedSetting(item.Key, combo.Text.Trim());
+                    if (!combo.Text.Contains("Enter Custom Value")) StageSingleAdvancedSetting(item.Key, combo.Text.Trim());
                 }
             };
             // Leaving the combo commits text that differs from the selected item.

@@ -39,6 +39,19 @@ internal static class JobTests
             assert(ui.Get<Dictionary<string, ComboBox>>("driverControlCombos")["*FlowControl"].Enabled, "Driver properties not read");
             assert(ui.Get<TextBox>("hostsEditorBox").Text.Contains("localhost") && ui.Get<bool?>("ipv6BindingState") == true && ui.Get<bool?>("wifiAutoconfig") == true, "Hosts, bindings or WLAN state not read");
         });
+
+        test("Start: half a wheel notch from a touchpad scrolls the page under the pointer", () =>
+        {
+            form.Location = Point.Empty;
+            ui.Get<TabControl>("mainTabs").SelectedIndex = 1;
+            var page = ui.Get<TabControl>("mainTabs").TabPages[1].Controls.OfType<SmoothScrollPanel>().Single();
+            Application.DoEvents();
+            Cursor.Position = page.PointToScreen(new Point(page.ClientSize.Width / 2, page.ClientSize.Height / 2));
+            var wheel = Message.Create(page.Handle, 0x020A, new IntPtr(-60 << 16), IntPtr.Zero);
+            assert(ui.Get<MouseWheelMessageFilter>("mouseWheelFilter").PreFilterMessage(ref wheel) && page.AutoScrollPosition.Y < 0, "The page did not scroll");
+            page.AutoScrollPosition = Point.Empty;
+            form.Location = new Point(-20000, -20000);
+        });
         NetworkAdapterInfo nic = ui.Get<NetworkAdapterInfo>("selectedAdapter");
         string nicKey = TcpParameters + @"\Interfaces\" + nic.Id;
         var pending = ui.Get<Dictionary<string, PendingChange>>("pendingChanges");
@@ -100,8 +113,14 @@ internal static class JobTests
             assert(ui.Get<TrackBar>("advRwinSlider").Value == 11 && pending["TcpWindowSize"].NewValue == "16777216", "RWIN entry not staged");
             ui.Select(ui.Get<Dictionary<string, ComboBox>>("advancedControlCombos")["NetbtPriority"], "7");
             assert(pending["NetbtPriority"].NewValue == "7", "Advanced combo not staged");
-            ui.Answer(() => ui.Select(ui.Get<Dictionary<string, ComboBox>>("advancedControlCombos")["NetbtPriority"], "[✎ Enter Custom Value...]"), dialogValue: "9");
+            var netbt = ui.Get<Dictionary<string, ComboBox>>("advancedControlCombos")["NetbtPriority"];
+            ui.Answer(() => ui.Select(netbt, "[✎ Enter Custom Value...]"), dialogValue: "9");
             assert(pending["NetbtPriority"].NewValue == "9", "Custom entry staged " + pending["NetbtPriority"].NewValue);
+            ui.Answer(() => Driver.Click(Driver.FindButton(netbt.Parent!, "Custom...")), dialogValue: "11");
+            assert(pending["NetbtPriority"].NewValue == "11" && netbt.Text == "11", "Custom value not shown: " + netbt.Text);
+            ui.Answer(() => ui.Select(netbt, "[✎ Enter Custom Value...]"));
+            typeof(Control).GetMethod("OnKeyDown", Members)!.Invoke(netbt, [new KeyEventArgs(Keys.Enter)]);
+            assert(pending["NetbtPriority"].NewValue == "11", "Enter after a cancelled dialog staged " + pending["NetbtPriority"].NewValue);
             ui.Call("OnAdvancedItemHover", Catalog.AdvancedGroupsLeft[0].Items[0]);
             assert(ui.Get<Label>("advHelpLabel").Text.Contains("FEATURE_MAXCONNECTIONSPER1_0SERVER"), "Inspector text missing");
             ui.Clear();
@@ -122,6 +141,9 @@ internal static class JobTests
         {
             ui.Select(ui.Get<Dictionary<string, ComboBox>>("gamingControlCombos")["TCPNoDelay"], "optimal: 1");
             assert(pending["TCPNoDelay"].AdapterIds.SequenceEqual([nic.Id]), "Gaming row not staged for the adapter");
+            var ack = ui.Get<Dictionary<string, ComboBox>>("gamingControlCombos")["TcpAckFrequency"];
+            ui.Answer(() => Driver.Click(Driver.FindButton(ack.Parent!, "Custom...")), dialogValue: "3");
+            assert(pending["TcpAckFrequency"].NewValue == "3" && ack.Text == "3", "Custom value not shown: " + ack.Text);
             ui.Call("ApplyPreset", "gaming");
             assert(Catalog.Presets.Single(p => p.Id == "gaming").Settings.Keys.Count(pending.ContainsKey) > 40, "Gaming preset not staged");
             ui.Clear();
@@ -361,7 +383,7 @@ internal static class JobTests
 
         public static Button FindButton(Control root, string text) => Descendants(root).OfType<Button>().First(b => b.Text == text);
 
-        /// <summary>Runs a handler to completion, answering each message box (Yes/OK unless told) and custom-value dialog.</summary>
+        /// <summary>Runs a handler to completion, answering each message box (Yes/OK unless told) and custom-value dialog (cancelled when no value is given).</summary>
         public List<string> Run(string method, object? argument = null, DialogResult answer = DialogResult.Yes, string? dialogValue = null)
         {
             Task task = null!;
@@ -381,7 +403,7 @@ internal static class JobTests
                     if (dialog is CustomValueDialog custom)
                     {
                         Descendants(custom).OfType<TextBox>().First().Text = dialogValue ?? "";
-                        custom.DialogResult = DialogResult.OK;
+                        custom.DialogResult = dialogValue is null ? DialogResult.Cancel : DialogResult.OK;
                         continue;
                     }
                     if (Descendants(dialog).OfType<Button>().FirstOrDefault(b => b.Text is "Save" or "Open") is { } openSave)

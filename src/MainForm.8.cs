@@ -117,9 +117,9 @@ public sealed class MouseWheelMessageFilter : IMessageFilter
                             // AutoScrollPosition reads back negative but is set with positive
                             // values, so both axes are negated here.
                             int currentY = -sc.AutoScrollPosition.Y;
-                            // One 120-unit notch moves 55 px. Integer division makes any delta
-                            // under 120 in magnitude a step of 0.
-                            int scrollStep = (delta / 120) * 55;
+                            // One 120-unit notch moves 55 px; a smaller delta (touchpad,
+                            // high-resolution wheel) moves its share of that.
+                            int scrollStep = delta * 55 / 120;
                             // Clamped to 0..(content height - client height). For example, 1500 -
                             // 600 allows offsets 0 to 900.
                             int newY = Math.Clamp(currentY - scrollStep, 0, Math.Max(0, sc.DisplayRectangle.Height - sc.ClientSize.Height));

@@ -271,9 +271,9 @@ public sealed partial class MainForm
         string unit = bdpSpeedUnitCombo?.SelectedItem?.ToString() ?? "Mbps";
         double bps = unit switch { "Gbps" => rawSpeed * 1_000_000_000d, "kbps" => rawSpeed * 1_000d, _ => rawSpeed * 1_000_000d };
         double bdpBytes = bps * (latencyMs / 1000.0) / 8.0;
-        // The staged level uses only two thresholds: below 1,048,576 bytes it stages restricted,
-        // above 16,777,216 bytes experimental, otherwise normal. So 50 Mbps at 5 ms stages
-        // restricted.
+        // The staged level uses the thresholds shown: below 65,536 bytes it stages highlyrestricted,
+        // below 1,048,576 bytes restricted, above 16,777,216 bytes experimental, otherwise normal.
+        // So 50 Mbps at 5 ms stages highlyrestricted.
         string recommendedAutoTune = SpeedTester.AutoTuningLevelFor(bdpBytes);
 
         // The on-screen combo is synced only if it exists, but the pending change is staged either

@@ -441,7 +441,7 @@ public sealed partial class MainForm
     {
         statusLabel.ToolTipText = text;
         string compact = string.Join(" ", text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
-        statusLabel.Text = compact.Length <= 180 ? compact : compact.Substring(0, 177) + "…";
+        statusLabel.Text = compact.Length <= 178 ? compact : compact.Substring(0, 177) + "…";
     }
 
     /// <summary>

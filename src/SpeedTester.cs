@@ -294,8 +294,8 @@ public static class SpeedTester
         return (bytes, AutoTuningLevelFor(bytes));
     }
 
-    /// <summary>The Auto-Tuning level staged for a bandwidth-delay product: restricted below 1 MB, experimental beyond 16 MB, else normal.</summary>
-    internal static string AutoTuningLevelFor(double bdpBytes) => bdpBytes > 16777216 ? "experimental" : bdpBytes < 1048576 ? "restricted" : "normal";
+    /// <summary>The Auto-Tuning level staged for a bandwidth-delay product: highlyrestricted below 64 KB, restricted below 1 MB, experimental beyond 16 MB, else normal.</summary>
+    internal static string AutoTuningLevelFor(double bdpBytes) => bdpBytes > 16777216 ? "experimental" : bdpBytes < 65536 ? "highlyrestricted" : bdpBytes < 1048576 ? "restricted" : "normal";
 
     /// <summary>Advice from the measured figures; the BDP line is what "Apply tweaks" stages.</summary>
     private static List<string> Recommend(double downMbps, long latencyMs, long jitterMs, long bloatMs, double loss)

@@ -85,6 +85,12 @@ namespace FennoRio.TcpTweaker
                 fasterStack = "IPv4 (IPv6 not reachable on this network)";
                 recommendation = "IPv6 is not routed by your ISP or gateway. Enabling 'Prefer IPv4 over IPv6' avoids fallback timeouts.";
             }
+            // An unreachable IPv4 leaves v4Avg at 0 in the same way.
+            else if (v4Times.Count == 0)
+            {
+                fasterStack = "IPv6 (IPv4 not reachable on this network)";
+                recommendation = "IPv4 is not routed by your ISP or gateway. Keep the native IPv6 stack; 'Prefer IPv4 over IPv6' would add fallback timeouts.";
+            }
             else if (v4Avg < v6Avg)
             {
                 fasterStack = $"IPv4 ({v4Avg} ms vs. IPv6 {v6Avg} ms)";
