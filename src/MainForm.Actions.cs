@@ -76,7 +76,7 @@ public sealed partial class MainForm
         {
             var (ok, msg) = await Task.Run(operation);
             // Command output can span lines; the status bar shows it on one.
-            statusLabel.Text = string.Join(" ", msg.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
+            SetInspectionStatus(msg);
             return (ok, msg);
         }
         catch (Exception ex)
