@@ -157,6 +157,14 @@ internal static class JobTests
                 assert(pending.Count > 10, "Preset staged nothing: " + id);
                 ui.Clear();
             }
+            ui.Stage("DefaultTTL", "32");
+            ui.Run("ApplyPendingChangesAsync");
+            ui.Call("ApplyPreset", "defaults");
+            var ttl = pending["DefaultTTL"].NewValue;
+            ui.Clear();
+            ui.Stage("DefaultTTL", ttl);
+            ui.Run("ApplyPendingChangesAsync");
+            assert(Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters")!.GetValue("DefaultTTL") is 128, "Windows baseline did not restore TTL 128: " + ttl);
             var answers = ui.Answer(() => Driver.Click(Driver.FindButton(ui.Get<TabControl>("mainTabs").TabPages[4], "＋ Stage Preset")));
             assert(pending.Count > 10 && answers.Any(m => m.Contains("staged")), "Preset button staged nothing");
             ui.Clear();

@@ -561,8 +561,8 @@ public sealed partial class MainForm : Form
                             }
                             else if (change.Key.Equals("DefaultTTL", StringComparison.OrdinalIgnoreCase))
                             {
-                                // "Default" and the fallback for text with no number are both 64.
-                                var val = change.NewValue.Contains("Default", StringComparison.OrdinalIgnoreCase) ? 64 : ExtractFirstInt(change.NewValue, 64);
+                                // "Default" and the fallback for text with no number are both 128, the Windows default.
+                                var val = change.NewValue.Contains("Default", StringComparison.OrdinalIgnoreCase) ? 128 : ExtractFirstInt(change.NewValue, 128);
                                 var outcome = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DefaultTTL", val);
                                 changeSuccess = outcome.Success; changeMessage = outcome.Message;
                             }

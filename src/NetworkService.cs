@@ -137,7 +137,7 @@ public static class NetworkService
         // Fallbacks are display text shown when the key or value is missing, not registry
         // defaults. Values may therefore be non-numeric, and "Unavailable" means the read itself
         // threw.
-        settings["DefaultTTL"]               = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters",   "DefaultTTL",        "64");
+        settings["DefaultTTL"]               = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters",   "DefaultTTL",        "128");
         settings["EnableICMPRedirect"]       = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters",   "EnableICMPRedirect","1");
         settings["SynAttackProtect"]         = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters",   "SynAttackProtect",  "1");
         settings["MaxUserPort"]              = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters",   "MaxUserPort",       "Default (5000)");
