@@ -89,7 +89,7 @@ namespace FennoRio.TcpTweaker
     }
 }
 
-// Named by using lines in MainForm.3.cs and MainForm.4.cs; they hold no types.
+// Named by using lines in MainForm.WifiIpv6Tab.cs and MainForm.NetworkActions.cs; they hold no types.
 namespace FennoRio.TcpTweaker.Network { }
 namespace FennoRio.TcpTweaker.Optimization { }
 namespace FennoRio.TcpTweaker.Services { }
