@@ -11,12 +11,12 @@ public sealed partial class MainForm : Form
     /// <summary>What the rows of one advanced group card share: the form they stage into.</summary>
     private sealed class AdvancedCardScope
     {
-        public MainForm ace = null!;
+        public MainForm owner = null!;
     }
 
-    private sealed partial class bl
+    private sealed class AdvancedComboBinding
     {
-        public AdvancedCardScope acf = null!;
+        public AdvancedCardScope cardScope = null!;
         public ComboBox combo = null!;
         public AdvancedGroupItem item = null!;
 
@@ -28,7 +28,7 @@ public sealed partial class MainForm : Form
         {
             // Programmatic refreshes change the combo text too; without this guard they would be
             // staged as user edits.
-            if (acf.ace.isUpdatingUi) return;
+            if (cardScope.owner.isUpdatingUi) return;
 
             var text = combo.Text.Trim();
             if (string.IsNullOrWhiteSpace(text) || text.Contains("Enter Custom Value")) return;
@@ -37,8 +37,8 @@ public sealed partial class MainForm : Form
             if (combo.SelectedItem?.ToString() == text) return;
 
             SetCustomValueForCombo(combo, text);
-            if (acf.ace.advRadioCustom is not null) acf.ace.advRadioCustom.Checked = true;
-            acf.ace.StageSingleAdvancedSetting(item.Key, text);
+            if (cardScope.owner.advRadioCustom is not null) cardScope.owner.advRadioCustom.Checked = true;
+            cardScope.owner.StageSingleAdvancedSetting(item.Key, text);
         }
     }
 

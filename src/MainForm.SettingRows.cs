@@ -45,7 +45,7 @@ public sealed partial class MainForm
         float modernScale; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) modernScale = Math.Max(1.0f, screen.DpiX / 96.0f);
         int rowMinimumHeight = (int)Math.Round(78 * modernScale);
 
-        var cardScope = new AdvancedCardScope { ace = this };
+        var cardScope = new AdvancedCardScope { owner = this };
         for (int i = 0; i < groupDef.Items.Count; i++)
         {
             var item = groupDef.Items[i];
@@ -208,7 +208,7 @@ public sealed partial class MainForm
                 }
             };
             // Leaving the combo commits text that differs from the selected item.
-            combo.Leave += new bl { acf = cardScope, combo = combo, item = item }.OnComboTextCommitted;
+            combo.Leave += new AdvancedComboBinding { cardScope = cardScope, combo = combo, item = item }.OnComboTextCommitted;
 
             comboTable.Controls.Add(combo, 0, 0);
             comboTable.Controls.Add(customBtn, 1, 0);
