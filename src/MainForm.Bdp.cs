@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using FennoRio.TcpTweaker;
 
 namespace FennoRio.TcpTweaker;
 

@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.Security.Principal;
 using System.Text.Json;
-using FennoRio.TcpTweaker;
 
 namespace FennoRio.TcpTweaker;
 

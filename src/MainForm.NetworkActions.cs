@@ -1,6 +1,3 @@
-using FennoRio.TcpTweaker.Core;
-using FennoRio.TcpTweaker.Gaming;
-
 namespace FennoRio.TcpTweaker;
 
 public sealed partial class MainForm : Form

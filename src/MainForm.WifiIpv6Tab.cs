@@ -1,9 +1,5 @@
 using System.Drawing;
 using System.Diagnostics;
-using FennoRio.TcpTweaker.Network;
-using FennoRio.TcpTweaker.Optimization;
-using FennoRio.TcpTweaker.Services;
-using FennoRio.TcpTweaker.Models;
 
 namespace FennoRio.TcpTweaker;
 

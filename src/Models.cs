@@ -88,11 +88,3 @@ namespace FennoRio.TcpTweaker
                 ?? throw new InvalidOperationException("A staged adapter is missing; restage the change.")).ToList();
     }
 }
-
-// Named by using lines in MainForm.WifiIpv6Tab.cs and MainForm.NetworkActions.cs; they hold no types.
-namespace FennoRio.TcpTweaker.Network { }
-namespace FennoRio.TcpTweaker.Optimization { }
-namespace FennoRio.TcpTweaker.Services { }
-namespace FennoRio.TcpTweaker.Models { }
-namespace FennoRio.TcpTweaker.Core { }
-namespace FennoRio.TcpTweaker.Gaming { }
