@@ -27,7 +27,7 @@ public sealed partial class MainForm : Form
     private ToolStripStatusLabel statusLabel;
     private ToolStripStatusLabel pendingCountLabel;
 
-    // Tab 1: TCP Network Selection
+    // TCP Network Selection
     private ModernGroupCard adapterCard;
     private ComboBox adapterCombo;
     private CheckBox dontModifyAdaptersCheck;
@@ -57,7 +57,7 @@ public sealed partial class MainForm : Form
     private ListBox pendingListBox;
     private Button applyPendingButton, clearPendingButton;
 
-    // Tab 2: Advanced Settings
+    // Advanced Settings
     private ModernGroupCard executionControlCard;
     private readonly Dictionary<string, ComboBox> advancedControlCombos = new(StringComparer.OrdinalIgnoreCase);
 
@@ -87,30 +87,30 @@ public sealed partial class MainForm : Form
     private readonly Dictionary<string, ComboBox> gamingControlCombos = new(StringComparer.OrdinalIgnoreCase);
     private Label gamingSettingHelpLabel;
 
-    // Tab 4: Network Adapter Info
+    // Network Adapter Info
     private DataGridView adapterInfoGrid;
 
-    // Tab 5: Ping / Latency Test
+    // Ping / Latency Test
     private DataGridView pingGrid;
     private Button startPingButton;
 
-    // Tab 6: MTU & Performance Benchmarks
+    // MTU & Performance Benchmarks
     private ProgressBar mtuProgressBar;
     private Label mtuResultLabel;
     private Label bufferbloatGradeLabel;
     private Label bufferbloatDetailLabel;
     private Button bufferbloatRunButton;
 
-    // Tab 7: Dual-Stack Test
+    // Dual-Stack Test
     private DataGridView dualStackGrid;
     private Label dualStackResultLabel;
     private Button dualStackRunButton;
 
-    // Tab 8: Connection State
+    // Connection State
     private DataGridView socketSummaryGrid;
     private Button socketRefreshButton;
 
-    // Tab 9: Speed Test
+    // Speed Test
     private Label speedTestServerLabel;
     private Label speedTestClientIpLabel;
     private Label speedTestDownloadValLabel;
@@ -137,25 +137,25 @@ public sealed partial class MainForm : Form
     private CancellationTokenSource speedTestCts;
     private SpeedTestReport lastSpeedTestReport;
 
-    // Tab 10: Backups & Audit Log
+    // Backups & Audit Log
     private ListBox backupsListBox;
     private TextBox auditLogTextBox;
 
-    // Tab 11: Export & Diff Viewer
+    // Export & Diff Viewer
     private DataGridView diffGrid;
     private Button diffCompareButton;
 
-    // Tab 12: DNS Over HTTPS Manager
+    // DNS Over HTTPS Manager
     private ComboBox dnsPresetCombo;
     private TextBox primaryDnsBox;
     private TextBox secondaryDnsBox;
 
-    // Tab 13: Hosts File Editor & Ad Blocker
+    // Hosts File Editor & Ad Blocker
 
     private TextBox hostsEditorBox;
     private Label hostsStatusLabel;
 
-    // Tab 14: QoS Policies
+    // QoS Policies
     private ListBox qosActiveListBox;
 
     // Tab: Network Drivers & Offloading

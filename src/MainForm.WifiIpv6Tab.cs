@@ -517,7 +517,7 @@ public sealed partial class MainForm : Form
 
     #endregion
 
-    #region Tab 5: Hosts Editor
+    #region Hosts Editor
 
     /// <summary>
     /// Reloads the hosts file from disk into the editor, with confirmation if there are unsaved
@@ -571,7 +571,7 @@ public sealed partial class MainForm : Form
 
     #endregion
 
-    #region Tab 6: QoS Policies
+    #region QoS Policies
 
     private async Task RefreshActiveQosPoliciesAsync()
     {
