@@ -362,7 +362,7 @@ public sealed partial class MainForm : Form
         advRwinSlider = new TrackBar
         {
             Minimum = 0,
-            Maximum = 17,
+            Maximum = RwinSteps.Length - 1,
             Value = 0,
             TickStyle = TickStyle.BottomRight,
             Dock = DockStyle.Fill,

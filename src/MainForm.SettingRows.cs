@@ -92,8 +92,7 @@ public sealed partial class MainForm
             {
                 // 26 is the 13 px top padding plus the 13 px bottom padding, scaled. Growing the
                 // minimum height with the label stack keeps a wrapped subtitle from being clipped.
-                int sh = labelStack.Height + (int)(26 * modernScale);
-                rowPanel.MinimumSize = new Size(0, sh);
+                rowPanel.MinimumSize = new Size(0, labelStack.Height + (int)(26 * modernScale));
             };
 
             rowPanel.Controls.Add(labelStack);
@@ -422,8 +421,7 @@ public sealed partial class MainForm
 
         labelStack.SizeChanged += (_, _) =>
         {
-            int sh = labelStack.Height + (int)(26 * modernScale);
-            rowPanel.MinimumSize = new Size(0, sh);
+            rowPanel.MinimumSize = new Size(0, labelStack.Height + (int)(26 * modernScale));
         };
 
         rowPanel.Controls.Add(labelStack);

@@ -341,24 +341,24 @@ public sealed class AppState
 
         // Robust fallback mapping (handle plural/singular variations in collected keys)
         if (key.Equals("HostPriority", StringComparison.OrdinalIgnoreCase) &&
-            CurrentTcpSettings.TryGetValue("HostsPriority", out var val))
+            CurrentTcpSettings.TryGetValue("HostsPriority", out var hostsPriority))
         {
-            return val;
+            return hostsPriority;
         }
         if (key.Equals("HostsPriority", StringComparison.OrdinalIgnoreCase) &&
-            CurrentTcpSettings.TryGetValue("HostPriority", out var val2))
+            CurrentTcpSettings.TryGetValue("HostPriority", out var hostPriority))
         {
-            return val2;
+            return hostPriority;
         }
         if (key.Equals("Size", StringComparison.OrdinalIgnoreCase) &&
-            CurrentTcpSettings.TryGetValue("LanmanServerSize", out var val3))
+            CurrentTcpSettings.TryGetValue("LanmanServerSize", out var lanmanServerSize))
         {
-            return val3;
+            return lanmanServerSize;
         }
         if (key.Equals("LanmanServerSize", StringComparison.OrdinalIgnoreCase) &&
-            CurrentTcpSettings.TryGetValue("Size", out var val4))
+            CurrentTcpSettings.TryGetValue("Size", out var size))
         {
-            return val4;
+            return size;
         }
 
         // For example, "Timestamps" is looked up as "RFC 1323 Timestamps". Unmapped keys are

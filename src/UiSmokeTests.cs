@@ -219,7 +219,7 @@ internal static class UiSmokeTests
         Check(!applied && !pending.Result && !cancel.Visible, "Cancelled inspection updated controls.");
         Console.WriteLine("PASS UI inspection cancellation and message-loop responsiveness");
 
-        var hostsEditor = (Control)GetField<TextBox>(form, "hostsEditorBox");
+        var hostsEditor = GetField<TextBox>(form, "hostsEditorBox");
         string committed = hostsEditor.Text;
         hostsEditor.Text = committed + "\r\n# unsaved regression fixture";
         string edited = hostsEditor.Text;
