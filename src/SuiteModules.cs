@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace FennoRio.TcpTweaker
 {
     /// <summary>
-    /// 1. DUAL-STACK IPv4 vs IPv6 REGIONAL ROUTING RACE DUEL SCORE
+    /// DUAL-STACK IPv4 vs IPv6 REGIONAL ROUTING RACE DUEL SCORE
     /// </summary>
     public sealed record DualStackRaceResult(
         long Ipv4AvgMs,
@@ -112,7 +112,7 @@ namespace FennoRio.TcpTweaker
     }
 
     /// <summary>
-    /// 2. DNS RESOLVER LATENCY FAILOVER RACER
+    /// DNS RESOLVER LATENCY FAILOVER RACER
     /// </summary>
     public sealed record DnsBenchItem(string Name, string ServerIp, long LatencyMs, bool Success);
 
@@ -156,7 +156,7 @@ namespace FennoRio.TcpTweaker
     }
 
     /// <summary>
-    /// 3. ACTIVE TCP SOCKET & QUEUE DENSITY WHITE-GLOVE MONITORING
+    /// ACTIVE TCP SOCKET & QUEUE DENSITY WHITE-GLOVE MONITORING
     /// </summary>
     public sealed record SocketMonitorSnapshot(
         int TotalConnections,
@@ -235,7 +235,7 @@ namespace FennoRio.TcpTweaker
     }
 
     /// <summary>
-    /// 4. WI-FI CHANNEL UTILIZATION & CROWDING AUDIT
+    /// WI-FI CHANNEL UTILIZATION & CROWDING AUDIT
     /// </summary>
     public sealed record ChannelCrowdingScore(
         string ChannelName,
